@@ -1,0 +1,329 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Collections;
+using System.Globalization;
+
+namespace NORRIZO.WebServer
+{
+  public class HttpConnection:MarshalByRefObject,IDisposable
+  {
+    #region Private members
+    private Socket socket;
+
+	  private HttpHeader header;
+
+	  private HttpRequestBody requestBody;
+
+	  private byte[] forBody;
+
+	  private int bodyLength;
+
+	  private ModuleManager moduleManager;
+
+	  private LogRecord logRecord;
+
+	  private bool disposed;
+
+	  private Queue packetQueue;
+    #endregion
+
+    #region Constructors
+    public HttpConnection(ModuleManager moduleManager, Socket s)
+	    {
+	      this.socket = s;
+	      this.packetQueue = new Queue();
+	      this.header = new HttpHeader(this);
+	      this.moduleManager = moduleManager;
+	      this.logRecord = new LogRecord();
+	      this.logRecord.ClientIPAddress = IPAddress.Parse(((IPEndPoint)s.RemoteEndPoint).Address.ToString());
+	      this.logRecord.ClientTcpPort = ((IPEndPoint)s.RemoteEndPoint).Port;
+	    }
+    #endregion
+
+    #region Public properties
+
+    public Socket Socket
+	    {
+	      get
+	      {
+	        lock(this.socket)
+	        {
+	          return this.socket;
+	        }
+	      }
+	    }
+
+	    #endregion
+
+    #region IDisposable Members
+    protected void Dispose(bool disposing) {
+      lock(this) {
+      if (this.disposed) {
+        return;
+      }
+
+      if (this.socket != null) {
+
+        try {
+          this.socket.Shutdown(SocketShutdown.Both);
+          this.socket.Close();
+        } catch (ObjectDisposedException) { }
+
+        this.socket = null;
+      }
+
+      this.disposed = true;
+
+      if (disposing) {
+        GC.SuppressFinalize(this);
+      }
+      }
+    }
+
+    public virtual void Dispose() {
+      this.Dispose(true);
+    }
+
+    ~HttpConnection() {
+      this.Dispose(false);
+    }
+    #endregion
+
+    #region Public methods
+
+    public void Close(DirectoryType how) {
+
+      lock(this.socket) {
+
+      if (this.socket != null) {
+
+        try {
+
+          switch (how) {
+
+            case DirectoryType.Both:
+              this.socket.Shutdown(SocketShutdown.Both);
+              break;
+
+            case DirectoryType.Send:
+              this.socket.Shutdown(SocketShutdown.Send);
+              break;
+
+            case DirectoryType.Receive:
+              this.socket.Shutdown(SocketShutdown.Receive);
+              break;
+
+          }
+
+        } catch (ObjectDisposedException) { }
+      }
+      }
+    }
+
+    public bool EnqueueData() {
+
+      if (this.socket.Available > 0) {
+
+        byte[] packet = new byte[this.socket.Available];
+        this.socket.Receive(packet, packet.Length, SocketFlags.None);
+
+        lock(this.packetQueue.SyncRoot) {
+        this.packetQueue.Enqueue(packet);
+        }
+
+        ThreadPool.QueueUserWorkItem(new WaitCallback(this.DequeueData));
+
+        return true;
+
+      } else {
+
+        this.Close(DirectoryType.Receive);
+
+        return false;
+      }
+    }
+
+    public void DequeueData(Object state) {
+
+      lock(this) {
+
+      byte[] packet;
+
+      lock(packetQueue.SyncRoot) {
+      packet = (byte[]) packetQueue.Dequeue();
+      }
+
+      // Analyze loop, repeats as long as there is work to do.
+      if (packet == null || packet.Length == 0) {
+
+        // Close connection when peer closes connection.
+        this.Close(DirectoryType.Both);
+
+        return;
+      }
+
+      while (packet != null && packet.Length > 0) {
+
+        logRecord.BytesReceived += packet.Length;
+
+        bodyLength = packet.Length;
+
+        if (this.header.NeedsParsing) {
+
+          this.header.Parse(packet);
+
+          if (!this.header.NeedsParsing) {
+
+            this.logRecord.HttpVersion = this.header.HttpVersion;
+            this.logRecord.RequestUri = this.header.Destination;
+
+            if (this.header.HasBody) {
+              this.requestBody = new HttpRequestBody(this.header.TransferEncoding == HttpHeader.TransferEncodingType.Chunked, (int)this.header.ContentLength);
+
+              this.bodyLength = packet.Length - this.header.BytesParsed;
+
+              this.forBody = new byte[bodyLength];
+              Array.Copy(packet, this.header.BytesParsed, this.forBody, 0, bodyLength);
+
+            } else {
+              this.requestBody = null;
+
+              this.HandleRequest(header, requestBody);
+
+              if (packet.Length - this.header.BytesParsed > 0) {
+                byte[] availablePackage = new byte[packet.Length - this.header.BytesParsed];
+                Array.Copy(packet, this.header.BytesParsed, availablePackage, 0, packet.Length - this.header.BytesParsed);
+                packet = availablePackage;
+              } else {
+                packet = null;
+              }
+
+              this.header = new HttpHeader(this);
+           }
+          }
+        } else {
+          this.forBody = packet;
+        }
+
+        if (this.requestBody != null) {
+          switch (this.requestBody.Process(this.forBody, bodyLength)) {
+            case HttpRequestBody.ProcessResult.Finished:
+              this.HandleRequest(header, requestBody);
+              this.requestBody = null;
+              this.header = new HttpHeader(this);
+              break;
+            case HttpRequestBody.ProcessResult.Overflow:
+              this.header = null;
+              this.requestBody = null;
+              break;
+          }
+
+          packet = null;
+        }
+      }
+      }
+    }
+
+	  private void HandleRequest(HttpHeader request, HttpRequestBody body) {
+      logRecord.RequestReceived = System.DateTime.Now;
+
+	    try {
+	      ServerModule module = this.moduleManager.GetModule(request);
+
+      module.Handle(request, body);
+
+	      LogSink.Add(this.logRecord);
+
+        this.logRecord.ClearVolatileData();
+      } catch (Exception) {
+	      this.Close(DirectoryType.Both);
+      }
+    }
+    
+    public bool WriteData(byte[] data) {
+
+	    lock(this.socket) {
+
+	    if (socket.Connected) {
+        try {
+          int numberOfBytes = socket.Send(data);
+
+          logRecord.BytesSend += numberOfBytes;
+
+          return numberOfBytes == data.Length;
+
+        } catch (Exception) {
+
+          this.Close(DirectoryType.Both);
+
+          return false;
+        }
+	    }
+
+	    return false;
+	    }
+    }
+
+	  public bool SendReply(HttpHeader reply) {
+      logRecord.StatusCode = reply.StatusCode;
+	    return WriteData(Encoding.ASCII.GetBytes(reply.Compose())); }
+
+	  public bool SendReply(int statusCode, HttpHeader request, string contentType, string body) {
+      HttpHeader reply = new HttpHeader(request.HttpConnection);
+      bool returnStatus = false;
+
+      reply.StatusCode = statusCode;
+      reply.HttpVersion = request.HttpVersion;
+
+      if (statusCode >= 300) {
+        reply.Connection = HttpHeader.ConnectionType.Close;
+      }
+
+      if (reply.HasBody) {
+        reply.ContentType = contentType;
+        reply.ContentLength = body.Length;
+      }
+
+      if (this.SendReply(reply)) { // Send reply only headers
+
+        if (reply.HasBody && this.WriteData(Encoding.ASCII.GetBytes(body))) { // Send the body
+
+          if (statusCode >= 300) {
+            this.Close(DirectoryType.Both); // close connection always for status codes >= 300
+          }
+
+          returnStatus = true;
+
+        } else if (reply.HasBody) { // Error sending reply body, close connection
+          this.Close(DirectoryType.Both);
+
+        } else {
+          returnStatus = true;
+        }
+
+      } else { // Error sending response, close connection
+
+        this.Close(DirectoryType.Both);
+      }
+
+      return returnStatus;
+    }
+
+    public bool SendReply(int statusCode, HttpHeader request) {
+
+      return SendReply(statusCode, request, "text/html", "<html><body><p>Status: " + statusCode.ToString(CultureInfo.InvariantCulture) + "</p></body></html>");
+    }
+    #endregion
+
+    #region Enums
+    public enum DirectoryType {
+      Send,
+      Receive,
+      Both
+    }
+    #endregion
+  }
+}

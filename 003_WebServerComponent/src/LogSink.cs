@@ -1,0 +1,13 @@
+namespace NORRIZO.WebServer
+{
+	public sealed class LogSink
+	{
+    #region Private constructors
+    private LogSink() {}
+    #endregion
+
+	  public static void Add(LogRecord logRecord) {
+	  }
+
+  }
+}

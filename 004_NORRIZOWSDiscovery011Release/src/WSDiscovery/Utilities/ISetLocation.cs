@@ -1,0 +1,9 @@
+using System;
+
+namespace NORRIZO
+{
+	public interface ISetLocation
+	{
+		void SetLocation(Uri location);
+	}
+}
