@@ -13,7 +13,7 @@ namespace NORRIZO.WebServer
 
 			private const string DefaultType = "text/plain";
 
-			private const string logFileName = "\\emws_log.txt";
+			private const string logFileName = "emws_log.txt";
 
 	  private static string applicationDirectory = string.Empty;
 
@@ -33,9 +33,9 @@ namespace NORRIZO.WebServer
 
       // Retrieve application directory for internal use.
       applicationDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-	    if (applicationDirectory.StartsWith(@"file:\"))
+	    if (applicationDirectory.StartsWith("file:"))
 	    {
-	        applicationDirectory = applicationDirectory.Substring(6);
+	        applicationDirectory = applicationDirectory.Substring(5).TrimStart('\\');
 	    }
 	}
 

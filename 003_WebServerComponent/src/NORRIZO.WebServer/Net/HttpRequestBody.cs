@@ -198,6 +198,8 @@ namespace NORRIZO.WebServer
 							result = ProcessResult.Finished;
 						else
 							result = ProcessResult.Overflow;
+
+						break;
 					} 
 					else 
 					{

@@ -91,6 +91,7 @@ namespace NORRIZO.WebServer
 			try
 			{
 				reader.ReadStartElement(); // Move to first argument
+				reader.MoveToContent();
 				
 				// Currently it's not checked, if there are the right amount of children, 
 				// but it should be checked sometime.

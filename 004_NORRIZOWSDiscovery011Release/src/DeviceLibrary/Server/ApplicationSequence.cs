@@ -37,3 +37,65 @@ namespace NORRIZO.WSDiscovery.Server
 		}
 	}
 }
+
+namespace NORRIZO.WSDiscovery
+{
+	/// <summary>
+	/// The application sequence of a message (d:AppSequence): lets a receiver order the messages of a sender.
+	/// </summary>
+	public class ApplicationSequence
+	{
+		private UInt32 instanceId;
+		private Uri sequenceId;
+		private UInt32 messageNumber;
+
+		internal ApplicationSequence()
+		{
+		}
+
+		internal ApplicationSequence(UInt32 instanceId, UInt32 messageNumber)
+		{
+			this.instanceId    = instanceId;
+			this.messageNumber = messageNumber;
+		}
+
+		public UInt32 InstanceId
+		{
+			get { return instanceId; }
+		}
+
+		public Uri SequenceId
+		{
+			get { return sequenceId; }
+			set { sequenceId = value; }
+		}
+
+		public UInt32 MessageNumber
+		{
+			get { return messageNumber; }
+		}
+
+		/// <summary>
+		/// Writes the attributes of the AppSequence element the caller has started.
+		/// </summary>
+		internal void Serialize(System.Xml.XmlWriter writer)
+		{
+			writer.WriteAttributeString("InstanceId", System.Xml.XmlConvert.ToString(instanceId));
+			if (sequenceId != null)
+				writer.WriteAttributeString("SequenceId", sequenceId.ToString());
+			writer.WriteAttributeString("MessageNumber", System.Xml.XmlConvert.ToString(messageNumber));
+		}
+
+		/// <summary>
+		/// Reads the attributes of the AppSequence element the reader stands on, and leaves it there.
+		/// </summary>
+		internal void Deserialize(System.Xml.XmlReader reader)
+		{
+			instanceId = System.Xml.XmlConvert.ToUInt32(reader.GetAttribute("InstanceId"));
+			messageNumber = System.Xml.XmlConvert.ToUInt32(reader.GetAttribute("MessageNumber"));
+			string sequence = reader.GetAttribute("SequenceId");
+			if (sequence != null)
+				sequenceId = new Uri(sequence);
+		}
+	}
+}

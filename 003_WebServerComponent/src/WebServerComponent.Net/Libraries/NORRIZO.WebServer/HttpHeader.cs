@@ -407,6 +407,7 @@ namespace NORRIZO.WebServer
 				if (strTmpVal.Equals("CHUNKED")) 
 				{
 					transferEncoding = TransferEncodingType.Chunked;
+					hasBody = true;
 				}
 				
 				return;

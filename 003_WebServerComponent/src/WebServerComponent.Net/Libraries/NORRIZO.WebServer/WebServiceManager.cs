@@ -142,7 +142,7 @@ namespace NORRIZO.WebServer
 			if (OurAppDomain.CanUse)
 			{
 				webServiceAppDomain = OurAppDomain.Clone(virtualDirectory);
-				webServiceClass = (WebServiceClass) webServiceAppDomain.CreateInstanceFromAndUnwrap(WebServerConfiguration.ApplicationName, typeof(WebServiceClass).ToString());
+				webServiceClass = (WebServiceClass) webServiceAppDomain.CreateInstanceFromAndUnwrap(Path.Combine(WebServerConfiguration.ApplicationDirectory, WebServerConfiguration.ApplicationName), typeof(WebServiceClass).ToString());
 			}
 			else
 			{
