@@ -60,7 +60,12 @@ namespace BackEnd.Tests
 		/// </summary>
 		public static Response Send(string request)
 		{
-			using (TcpClient client = Connect())
+			return Send(WebServer.Port, request);
+		}
+
+		public static Response Send(int port, string request)
+		{
+			using (TcpClient client = Connect(port))
 				return Exchange(client.GetStream(), request);
 		}
 
@@ -69,9 +74,9 @@ namespace BackEnd.Tests
 			return Send(Request("POST", "/" + directory + "/service.asmx", soapAction, envelope, false));
 		}
 
-		public static TcpClient Connect()
+		public static TcpClient Connect(int port)
 		{
-			TcpClient client = new TcpClient("127.0.0.1", WebServer.Port);
+			TcpClient client = new TcpClient("127.0.0.1", port);
 			client.NoDelay = true;
 			client.ReceiveTimeout = 10000;
 			return client;

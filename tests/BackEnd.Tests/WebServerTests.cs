@@ -206,7 +206,7 @@ namespace BackEnd.Tests
 			}
 			pieces.Add("0\r\n\r\n");
 
-			using (TcpClient client = Http.Connect())
+			using (TcpClient client = Http.Connect(WebServer.Port))
 			{
 				Response chunked = Http.Exchange(client.GetStream(), pieces.ToArray());
 				Response whole = Http.Exchange(client.GetStream(), Http.Request("POST", path, Ns + "Add", Http.Envelope(Http.Soap11, Ns, "Add", "<a>7</a><b>8</b>"), false));
