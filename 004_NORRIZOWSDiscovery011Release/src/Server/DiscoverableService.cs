@@ -67,10 +67,11 @@ namespace NORRIZO.WSDiscovery.Server
 
 				if (messageTransceiver == null)
 				{
-					messageTransceiver = new MessageTransceiver();
-					messageTransceiver.Initialize();
-					messageTransceiver.AddMessageProcessor(new ProbeProcessor(messageTransceiver, applicationSequenceGenerator, metadataDictionary, scopes, types, endpointReference, xaddrs));
-					messageTransceiver.AddMessageProcessor(new ResolveProcessor(messageTransceiver, applicationSequenceGenerator, metadataDictionary, scopes, types, endpointReference, xaddrs));
+					MessageTransceiver transceiver = new MessageTransceiver();
+					transceiver.Initialize();
+					transceiver.AddMessageProcessor(new ProbeProcessor(transceiver, applicationSequenceGenerator, metadataDictionary, scopes, types, endpointReference, xaddrs));
+					transceiver.AddMessageProcessor(new ResolveProcessor(transceiver, applicationSequenceGenerator, metadataDictionary, scopes, types, endpointReference, xaddrs));
+					messageTransceiver = transceiver;
 				}
 
 				SendHello();
