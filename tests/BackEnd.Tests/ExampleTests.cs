@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Threading;
 using NORRIZO.WSDiscovery;
@@ -18,7 +17,7 @@ namespace BackEnd.Tests
 
 		private static Process Start(string program)
 		{
-			ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(new Uri(typeof(ExampleTests).Assembly.CodeBase).LocalPath), program) + "\"");
+			ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Http.Beside(program) + "\"");
 			startInfo.UseShellExecute = false;
 			startInfo.RedirectStandardInput = true;
 			startInfo.RedirectStandardOutput = true;

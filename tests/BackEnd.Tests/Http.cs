@@ -37,6 +37,14 @@ namespace BackEnd.Tests
 			return directory;
 		}
 
+		/// <summary>
+		/// The path of a file beside the test assembly.
+		/// </summary>
+		public static string Beside(string fileName)
+		{
+			return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Http).Assembly.CodeBase).LocalPath), fileName);
+		}
+
 		public static string Envelope(string soapNamespace, string methodNamespace, string method, string parameters)
 		{
 			return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<soap:Envelope xmlns:soap=\"" + soapNamespace + "\">\r\n <soap:Body>\r\n  <"

@@ -109,9 +109,19 @@ namespace BackEnd.Tests
 		[Fact]
 		public void W3_HostsTypeFromAssemblyFileInItsOwnAppDomain()
 		{
-			string assemblyPath = Path.Combine(Path.GetDirectoryName(new Uri(typeof(WebServerTests).Assembly.CodeBase).LocalPath), "HostedService.dll");
+			string assemblyPath = Http.Beside("HostedService.dll");
 
-			Assert.True(WebServer.AddWebService("Greeter", assemblyPath, "HostedService.Greeter"));
+			// Started from another directory than the program's, as users do.
+			string currentDirectory = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = Path.GetTempPath();
+			try
+			{
+				Assert.True(WebServer.AddWebService("Greeter", assemblyPath, "HostedService.Greeter"));
+			}
+			finally
+			{
+				Environment.CurrentDirectory = currentDirectory;
+			}
 			try
 			{
 				Response response = Http.Post("Greeter", "http://tempuri.org/Greet", Http.Envelope(Http.Soap11, "http://tempuri.org/", "Greet", "<name>Ann</name>"));
