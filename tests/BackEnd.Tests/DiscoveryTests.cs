@@ -248,6 +248,16 @@ namespace BackEnd.Tests
 			}
 		}
 
+		[Fact]
+		public void D5_SendAfterTheTransceiverIsDisposedFailsWithoutThrowing()
+		{
+			MessageTransceiver transceiver = new MessageTransceiver();
+			transceiver.Initialize();
+			transceiver.Dispose();
+
+			Assert.False(transceiver.SendTo(NORRIZO.WSDiscovery.Constants.MulticastAddress, new ProbeMessage()));
+		}
+
 		private class Failing : MessageProcessor
 		{
 			public override void ProcessMessage(IPEndPoint remoteEndPoint, WSDiscoveryMessage message)

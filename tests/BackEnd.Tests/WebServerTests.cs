@@ -79,6 +79,20 @@ namespace BackEnd.Tests
 		}
 
 		[Theory]
+		[InlineData("<h:Auth xmlns:h=\"urn:h\">k</h:Auth><h:Trace xmlns:h=\"urn:h\">1</h:Trace>")]
+		[InlineData("\r\n  <h:Auth xmlns:h=\"urn:h\">k</h:Auth>\r\n ")]
+		public void W1_SoapHeaderIsSkippedWhole(string headerEntries)
+		{
+			string directory = Http.Host(new Calculator());
+			string envelope = Http.Envelope(Http.Soap11, Ns, "Add", "<a>2</a><b>3</b>").Replace("<soap:Body>", "<soap:Header>" + headerEntries + "</soap:Header>\r\n <soap:Body>");
+
+			Response response = Http.Post(directory, Ns + "Add", envelope);
+
+			Assert.Equal(200, response.Status);
+			Assert.Equal("5", response.Text("AddResult"));
+		}
+
+		[Theory]
 		[InlineData("Subtract", "<a>1</a><b>2</b>")]
 		[InlineData("Add", "<a>forty</a><b>2</b>")]
 		[InlineData("Add", "<a>1</a><c>2</c>")]

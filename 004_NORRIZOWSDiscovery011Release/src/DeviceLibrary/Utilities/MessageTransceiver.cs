@@ -87,6 +87,10 @@ namespace NORRIZO.WSDiscovery
 				Trace.TraceWarning("Sending to " + remoteEndPoint + " failed: " + e.Message);
 				return false;
 			}
+			catch (ObjectDisposedException)
+			{
+				return false;
+			}
 		}
 
 		/// <summary>

@@ -160,9 +160,7 @@ namespace NORRIZO.WebServer
 				}
 				else
 				{
-					textReader.ReadStartElement();
 					textReader.Skip();
-					textReader.ReadEndElement();
 				}
 			}
 
