@@ -154,14 +154,7 @@ namespace NORRIZO.WebServer
 
 			if (textReader.IsStartElement("Header", request.SerializationNamespace))
 			{
-				if (textReader.IsEmptyElement)
-				{
-					textReader.ReadStartElement();
-				}
-				else
-				{
-					textReader.Skip();
-				}
+				textReader.Skip();
 			}
 
 			textReader.ReadStartElement("Body", request.SerializationNamespace);
