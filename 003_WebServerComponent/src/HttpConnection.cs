@@ -69,8 +69,8 @@ namespace NORRIZO.WebServer
 
         try {
           this.socket.Shutdown(SocketShutdown.Both);
-          this.socket.Close();
-        } catch (ObjectDisposedException) { }
+        } catch (ObjectDisposedException) { } catch (SocketException) { }
+        this.socket.Close();
 
         this.socket = null;
       }
@@ -118,7 +118,7 @@ namespace NORRIZO.WebServer
 
           }
 
-        } catch (ObjectDisposedException) { }
+        } catch (ObjectDisposedException) { } catch (SocketException) { }
       }
       }
     }
@@ -203,6 +203,8 @@ namespace NORRIZO.WebServer
 
               this.header = new HttpHeader(this);
            }
+          } else {
+            packet = null;
           }
         } else {
           this.forBody = packet;
@@ -216,7 +218,8 @@ namespace NORRIZO.WebServer
               this.header = new HttpHeader(this);
               break;
             case HttpRequestBody.ProcessResult.Overflow:
-              this.header = null;
+              this.Close(DirectoryType.Both);
+              this.header = new HttpHeader(this);
               this.requestBody = null;
               break;
           }

@@ -105,7 +105,7 @@ namespace NORRIZO.WebServer
       if (clazz != null) {
         return this.virtualDirectory.Equals(clazz.virtualDirectory);
       } else {
-        throw new ArgumentException("Argument not a WebServiceClass");
+        return false;
       }
     }
 

@@ -159,6 +159,12 @@ namespace BackEnd.Tests
 						probeMatch = match;
 				Assert.NotNull(probeMatch);
 
+				// Matches read while another one arrives.
+				IEnumerator<ServiceInfo> matches = probeClient.ProbeMatches.GetEnumerator();
+				Assert.True(probeClient.SendProbe());
+				Assert.True(probeMatched.WaitOne(3000));
+				Assert.True(matches.MoveNext());
+
 				resolveClient.EndpointReference = probeMatch.EndpointReference;
 				Assert.True(resolveClient.SendResolve());
 				Assert.True(resolveMatched.WaitOne(3000));
@@ -256,6 +262,29 @@ namespace BackEnd.Tests
 			transceiver.Dispose();
 
 			Assert.False(transceiver.SendTo(NORRIZO.WSDiscovery.Constants.MulticastAddress, new ProbeMessage()));
+		}
+
+		[Fact]
+		public void D5_RepeatsAreRememberedForTheStoresMaxAge()
+		{
+			MessageId old = new MessageId(new Uri("uuid:" + Guid.NewGuid()));
+			MessageId expired = new MessageId(new Uri("uuid:" + Guid.NewGuid()));
+			MessageIdStore minute = new MessageIdStore(TimeSpan.FromMinutes(1));
+			MessageIdStore second = new MessageIdStore(TimeSpan.FromSeconds(1));
+
+			minute.Add(old, DateTime.Now.AddSeconds(-10));
+			minute.Add(new MessageId(new Uri("uuid:" + Guid.NewGuid())), DateTime.Now);
+			second.Add(expired, DateTime.Now.AddSeconds(-3));
+			second.Add(new MessageId(new Uri("uuid:" + Guid.NewGuid())), DateTime.Now);
+
+			Assert.True(minute.Contains(old));
+			Assert.False(second.Contains(expired));
+		}
+
+		[Fact]
+		public void LocalIPAddressesAreReadInA64BitProcess()
+		{
+			Assert.NotNull(NORRIZO.WSDiscovery.Utilities.IPHelper.GetLocalIPAddresses());
 		}
 
 		private class Failing : MessageProcessor

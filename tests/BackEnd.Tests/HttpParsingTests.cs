@@ -24,6 +24,21 @@ namespace BackEnd.Tests
 			Assert.Equal(12, header.ContentLength);
 			Assert.True(header.HasBody);
 			Assert.Equal(HttpHeader.ConnectionType.KeepAlive, header.Connection);
+			Assert.Equal(HttpHeader.SoapVersionType.Soap11, header.SoapVersion);
+		}
+
+		[Fact]
+		public void HeaderCutRightAfterALineBreakKeepsNoOldLeftoverAndCountsOnlyTheLastPacket()
+		{
+			HttpHeader header = new HttpHeader(null);
+
+			header.Parse(Encoding.ASCII.GetBytes("POST /Dir/x HTTP/1.1\r\nConte"));
+			header.Parse(Encoding.ASCII.GetBytes("nt-Length: 2\r\n"));
+			header.Parse(Encoding.ASCII.GetBytes("\r\nab"));
+
+			Assert.False(header.NeedsParsing);
+			Assert.Equal(2, header.ContentLength);
+			Assert.Equal(2, header.BytesParsed);
 		}
 
 		[Fact]
@@ -86,13 +101,27 @@ namespace BackEnd.Tests
 			}
 		}
 
-		[Fact]
-		public void ChunkedBodyWithDataAfterTheLastChunkOverflows()
+		[Theory]
+		[InlineData("4\r\nWiki\r\n0\r\n\r\nGET")]
+		[InlineData("4\r\nWiki\r\nzz\r\n")]
+		public void ChunkedBodyWithDataAfterTheLastChunkOrABadChunkSizeOverflows(string chunked)
 		{
 			HttpRequestBody body = new HttpRequestBody(true, 0);
-			byte[] data = Encoding.ASCII.GetBytes("4\r\nWiki\r\n0\r\n\r\nGET");
+			RequestBody requestBody = new RequestBody(true, 0);
+			byte[] data = Encoding.ASCII.GetBytes(chunked);
 
 			Assert.Equal(HttpRequestBody.ProcessResult.Overflow, body.Process(data, data.Length));
+			Assert.Equal(RequestBody.ProcessResult.Overflow, requestBody.Process(data, data.Length));
+		}
+
+		[Fact]
+		public void RequestBodyFinishesAtTheLastChunk()
+		{
+			RequestBody body = new RequestBody(true, 0);
+			byte[] data = Encoding.ASCII.GetBytes("4\r\nWiki\r\n0\r\n\r\n");
+
+			Assert.Equal(RequestBody.ProcessResult.Finished, body.Process(data, data.Length));
+			Assert.Equal("Wiki", Encoding.ASCII.GetString(body.Payload));
 		}
 	}
 }

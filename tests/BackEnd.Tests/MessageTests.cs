@@ -59,6 +59,20 @@ namespace BackEnd.Tests
 			Assert.Equal(new ServiceType("Printer", "http://example.org/print"), back.Body.ServiceTypes[0]);
 		}
 
+		[Fact]
+		public void HeaderElementWithChildrenThatIsNotReadIsSkippedWhole()
+		{
+			ProbeMessage probe = (ProbeMessage) Create("Probe");
+			string replyTo = "<wsa:ReplyTo><wsa:Address>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:Address></wsa:ReplyTo>";
+			string serialized = System.Text.Encoding.UTF8.GetString(probe.Serialize()).Replace("<wsa:MessageID>", replyTo + "<wsa:MessageID>");
+			Assert.Contains(replyTo, serialized);
+
+			ProbeMessage back = (ProbeMessage) WSDiscoveryMessage.Deserialize(System.Text.Encoding.UTF8.GetBytes(serialized));
+
+			Assert.Equal(probe.Header.Id, back.Header.Id);
+			Assert.Equal(new ServiceType("Printer", "http://example.org/print"), back.Body.ServiceTypes[0]);
+		}
+
 		private static WSDiscoveryMessage Create(string kind)
 		{
 			switch (kind)

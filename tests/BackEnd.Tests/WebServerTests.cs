@@ -37,9 +37,27 @@ namespace BackEnd.Tests
 			return scaled;
 		}
 
+		[WebMethod]
+		public decimal Half(decimal value)
+		{
+			return value / 2;
+		}
+
 		public void Dispose()
 		{
 			Disposed++;
+		}
+	}
+
+	public enum Shade { Light, Dark }
+
+	[WebService(Namespace = "http://tests.norrizo/")]
+	public class Painter
+	{
+		[WebMethod]
+		public void Darken(ref Shade shade)
+		{
+			shade = Shade.Dark;
 		}
 	}
 
@@ -92,6 +110,28 @@ namespace BackEnd.Tests
 			Assert.Equal("5", response.Text("AddResult"));
 		}
 
+		[Fact]
+		public void W1_DecimalResultIsWrittenAsItsValue()
+		{
+			string directory = Http.Host(new Calculator());
+
+			Response response = Http.Post(directory, Ns + "Half", Http.Envelope(Http.Soap11, Ns, "Half", "<value>3</value>"));
+
+			Assert.Equal("1.5", response.Text("HalfResult"));
+		}
+
+		[Fact]
+		public void W1_RequestWithADocumentTypeDeclarationGivesFault500()
+		{
+			string directory = Http.Host(new Calculator());
+			string envelope = Http.Envelope(Http.Soap11, Ns, "Add", "<a>&two;</a><b>3</b>").Replace("?>", "?><!DOCTYPE soap:Envelope [<!ENTITY two \"2\">]>");
+
+			Response response = Http.Post(directory, Ns + "Add", envelope);
+
+			Assert.Equal(500, response.Status);
+			Assert.NotNull(response.Text("Fault"));
+		}
+
 		[Theory]
 		[InlineData("Subtract", "<a>1</a><b>2</b>")]
 		[InlineData("Add", "<a>forty</a><b>2</b>")]
@@ -121,6 +161,31 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void W2_ServiceLocationWithoutTrailingSlashAnswersItsWsdl()
+		{
+			string directory = Http.Host(new Calculator());
+			string location = "/" + directory + "/Calculator.asmx\"";
+
+			Response relative = Http.Send(Http.Request("GET", "/" + directory, null, null, false));
+			Response absolute = Http.Send(Http.Request("GET", "http://127.0.0.1:" + WebServer.Port + "/" + directory, null, null, false));
+
+			Assert.Equal(200, relative.Status);
+			Assert.Contains(location, relative.Body);
+			Assert.Contains(location, absolute.Body);
+		}
+
+		[Fact]
+		public void W2_WsdlDescribesRefParameterOfTheServicesOwnType()
+		{
+			string directory = Http.Host(new Painter());
+
+			Response wsdl = Http.Send(Http.Request("GET", "/" + directory + "/service.asmx", null, null, false));
+
+			Assert.Equal(200, wsdl.Status);
+			Assert.Contains("name=\"shade\" type=\"tns:Shade\"", wsdl.Body);
+		}
+
+		[Fact]
 		public void W3_HostsTypeFromAssemblyFileInItsOwnAppDomain()
 		{
 			string assemblyPath = Http.Beside("HostedService.dll");
@@ -147,6 +212,17 @@ namespace BackEnd.Tests
 				Assert.True(WebServer.RemoveWebService("Greeter"));
 			}
 			Assert.Equal(404, Http.Send(Http.Request("GET", "/Greeter/service.asmx", null, null, false)).Status);
+
+			// Added again under the same directory.
+			Assert.True(WebServer.AddWebService("Greeter", assemblyPath, "HostedService.Greeter"));
+			try
+			{
+				Assert.Equal(200, Http.Send(Http.Request("GET", "/Greeter/service.asmx", null, null, false)).Status);
+			}
+			finally
+			{
+				Assert.True(WebServer.RemoveWebService("Greeter"));
+			}
 		}
 
 		[Fact]
@@ -160,6 +236,19 @@ namespace BackEnd.Tests
 			Assert.Equal(1, calculator.Disposed);
 			Assert.Equal(404, Http.Send(Http.Request("GET", "/" + directory + "/service.asmx", null, null, false)).Status);
 			Assert.False(WebServer.RemoveWebService(directory));
+		}
+
+		[Fact]
+		public void W4_ServiceClassEqualsOnlyAClassOfTheSameDirectory()
+		{
+			WebServiceClass first = new WebServiceClass();
+			WebServiceClass second = new WebServiceClass();
+			first.VirtualDirectory = "Calc";
+			second.VirtualDirectory = "Calc";
+
+			Assert.True(first.Equals(second));
+			Assert.False(first.Equals(null));
+			Assert.False(first.Equals("Calc"));
 		}
 
 		[Fact]
@@ -238,6 +327,42 @@ namespace BackEnd.Tests
 				Assert.Equal("11", chunked.Text("AddResult"));
 				Assert.Equal("15", whole.Text("AddResult"));
 			}
+		}
+
+		[Fact]
+		public void W7_HeaderSplitAcrossPacketsWithTheBodyBehindIt()
+		{
+			string directory = Http.Host(new Calculator());
+			string request = Http.Request("POST", "/" + directory + "/service.asmx", Ns + "Add", Http.Envelope(Http.Soap11, Ns, "Add", "<a>5</a><b>6</b>"), false);
+			int cut = request.IndexOf("SOAPAction");
+
+			using (TcpClient client = Http.Connect(WebServer.Port))
+			{
+				Response response = Http.Exchange(client.GetStream(), request.Substring(0, 20), request.Substring(20, cut - 20), request.Substring(cut));
+
+				Assert.Equal("11", response.Text("AddResult"));
+			}
+		}
+
+		[Fact]
+		public void W7_BodyLongerThanItsContentLengthClosesTheConnection()
+		{
+			string directory = Http.Host(new Calculator());
+			string body = Http.Envelope(Http.Soap11, Ns, "Add", "<a>5</a><b>6</b>");
+			string[] pieces = new string[] { Http.Request("POST", "/" + directory + "/service.asmx", Ns + "Add", body, false) + "<more/>", "<more/>" };
+
+			using (TcpClient client = Http.Connect(WebServer.Port))
+			{
+				NetworkStream stream = client.GetStream();
+				foreach (string piece in pieces)
+				{
+					stream.Write(Encoding.UTF8.GetBytes(piece), 0, Encoding.UTF8.GetByteCount(piece));
+					Thread.Sleep(50);
+				}
+
+				Assert.Equal(-1, stream.ReadByte()); // closed, not left open until the read times out
+			}
+			Assert.Equal("11", Http.Post(directory, Ns + "Add", body).Text("AddResult"));
 		}
 
 		[Fact]

@@ -228,7 +228,9 @@ namespace NORRIZO.WebServer
 						if(StateChange != null)
 							StateChange(this, new StateChangedEventArgs("Connected (" + connections.Count.ToString(CultureInfo.InvariantCulture) + " connections)"));
 					}
-
+				}
+				finally
+				{
 					if(StateChange != null)
 						StateChange(this, new StateChangedEventArgs("Stopping"));
 
@@ -245,9 +247,7 @@ namespace NORRIZO.WebServer
 					{
 						((HttpConnection) d.Value).Close(HttpConnection.DirectoryType.Both);
 					}
-				}
-				finally
-				{
+
 					if(firewallHandler != null)
 						firewallHandler.Dispose();
 				}

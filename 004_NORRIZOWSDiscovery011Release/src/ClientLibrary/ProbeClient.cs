@@ -123,7 +123,7 @@ namespace NORRIZO.WSDiscovery.Client
             { 
                 lock(probeMatchesLock)
                 {
-                    return new System.Collections.ObjectModel.ReadOnlyCollection<ServiceInfo>(this.probeMatches);
+                    return new System.Collections.ObjectModel.ReadOnlyCollection<ServiceInfo>(new List<ServiceInfo>(this.probeMatches));
                 }
             }
         }

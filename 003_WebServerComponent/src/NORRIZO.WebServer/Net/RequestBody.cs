@@ -167,7 +167,8 @@ namespace NORRIZO.WebServer
 							size = size.Substring(0, index);
 						#endregion
 
-						chunkSize = Int32.Parse(size, System.Globalization.NumberStyles.HexNumber);
+						if (!Int32.TryParse(size, System.Globalization.NumberStyles.HexNumber, null, out chunkSize))
+							return ProcessResult.Overflow;
 						chunkNeeds = chunkSize + 2; // chunk size, CRLF
 						
 						if (chunkSize == 0) // This is the last chunk, dont skip past CRLF now...
@@ -210,6 +211,8 @@ namespace NORRIZO.WebServer
 							result = ProcessResult.Finished;
 						else
 							result = ProcessResult.Overflow;
+
+						break;
 					} 
 					else 
 					{

@@ -59,8 +59,7 @@ namespace NORRIZO.WebServer
 
 		private static Type RefTypeDereffed(Type refType)
 		{
-			string nameWithAmparsand = refType.ToString();
-			return Type.GetType(nameWithAmparsand.Substring(0,nameWithAmparsand.Length-1));
+			return refType.GetElementType();
 		}
 
 		/// <summary>

@@ -88,7 +88,7 @@ namespace NORRIZO.WSDiscovery.Utilities
 				int rowSize                  = Marshal.SizeOf(typeof(_MIB_IPADDRROW));
 
 				Marshal.PtrToStructure(buffer, ipAddrTable);
-				IntPtr rowPtr = new IntPtr((Int32)buffer + 4);
+				IntPtr rowPtr = new IntPtr(buffer.ToInt64() + 4);
 				ArrayList addressList = new ArrayList();
 				
 				for (int i = 0; i < ipAddrTable.dwNumEntries; i++)
@@ -101,7 +101,7 @@ namespace NORRIZO.WSDiscovery.Utilities
 					if (! (ipBytes[0] == 127 || (ipBytes[0] == 0 && ipBytes[1] == 0 && ipBytes[2] == 0 && ipBytes[3] == 0) ) )
 						addressList.Add(ip);
 					
-					rowPtr = new IntPtr((Int32)rowPtr + rowSize);
+					rowPtr = new IntPtr(rowPtr.ToInt64() + rowSize);
 				}
 
 				localIPAddresses = (System.Net.IPAddress[]) addressList.ToArray(typeof(System.Net.IPAddress));

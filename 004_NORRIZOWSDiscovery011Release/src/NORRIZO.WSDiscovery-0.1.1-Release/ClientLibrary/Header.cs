@@ -135,7 +135,7 @@ namespace NORRIZO.WSDiscovery
                     {
                         // else skip
                         System.Diagnostics.Trace.TraceWarning("Unknown element was skipped: " + reader.Name);
-                        reader.ReadStartElement();
+                        reader.Skip();
                     }
                 }
             }

@@ -14,7 +14,6 @@ namespace NORRIZO.WSDiscovery
             this.messages = new Hashtable();
             this.timeline = new SortedList();
             this.maxAge = maxAge;
-            this.maxAge = new TimeSpan(0,0,5);
         }
 
         public bool Contains(MessageId messageId)

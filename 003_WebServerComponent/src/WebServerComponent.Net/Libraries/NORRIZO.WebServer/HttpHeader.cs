@@ -118,7 +118,7 @@ namespace NORRIZO.WebServer
 		int statusCode;
 
 		/// <summary>
-		/// Amount of HTTP bytes parsed for this request
+		/// Amount of bytes of the last portion of data parsed that belong to the HTTP header
 		/// </summary>
 		int bytesParsed;
 
@@ -193,7 +193,8 @@ namespace NORRIZO.WebServer
 				buffer = data;
 			}
 			
-			bytesParsed = 0;
+			// Leftover bytes were counted in the read before
+			bytesParsed = data.Length - buffer.Length;
 			
 			// Main Loop, go until we find end of HTTP header
 			while(blockEnd < (buffer.Length - 1) && needsParsing == true) 
@@ -235,6 +236,10 @@ namespace NORRIZO.WebServer
 			{
 				leftover = new byte[buffer.Length - blockStart];
 				Array.Copy(buffer, blockStart, leftover, 0, leftover.Length);
+			}
+			else
+			{
+				leftover = null;
 			}
 		}
 	
@@ -533,7 +538,7 @@ namespace NORRIZO.WebServer
 				{
 					return SoapVersionType.SoapUnknown;
 				}
-				if (contentType.StartsWith("TEXT/XML")) 
+				if (contentType.ToUpper(CultureInfo.InvariantCulture).StartsWith("TEXT/XML")) 
 				{
 					return SoapVersionType.Soap11;
 				}

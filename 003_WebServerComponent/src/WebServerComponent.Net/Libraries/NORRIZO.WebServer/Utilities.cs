@@ -43,7 +43,7 @@ namespace NORRIZO.WebServer
 		/// <returns>true if buildin otherwise false</returns>
 		public static bool IsBuildInType(Type type)
 		{
-			return (type.IsPrimitive || type.Equals(typeof(DateTime)));
+			return (type.IsPrimitive || type.Equals(typeof(DateTime)) || type.Equals(typeof(decimal)));
 		}
 	}
 }

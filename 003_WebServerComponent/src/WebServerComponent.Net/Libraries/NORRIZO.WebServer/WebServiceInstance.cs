@@ -135,6 +135,7 @@ namespace NORRIZO.WebServer
 			object[] parameters = null;
 
 			XmlTextReader textReader = new XmlTextReader(new StreamReader(new MemoryStream(requestBody.GetPayload()), Encoding.UTF8));
+			textReader.DtdProcessing = DtdProcessing.Ignore;
 			textReader.MoveToContent();
 
 			request.SerializationNamespace = textReader.NamespaceURI;
@@ -399,7 +400,7 @@ namespace NORRIZO.WebServer
 			}
 			else
 			{
-				writer.WriteString(o.ToString().ToLower());
+				writer.WriteString(Convert.ToString(o, CultureInfo.InvariantCulture).ToLower());
 			}
 		}
 		

@@ -195,6 +195,7 @@ namespace NORRIZO.WebServer
 					}
 
 					webServiceAppDomains.Remove(virtualDirectory);
+					webServiceClasses.Remove(virtualDirectory);
 					return true;
 				}
 				else 
@@ -365,14 +366,14 @@ namespace NORRIZO.WebServer
 			if (Uri.IsWellFormedUriString(requestUri, UriKind.Absolute))
 			{
 				Uri uri = new Uri(requestUri);
-				return (uri.Segments.Length <= 1) ? string.Empty : uri.Segments[1].Substring(0, uri.Segments[1].Length - 1);
+				return (uri.Segments.Length <= 1) ? string.Empty : uri.Segments[1].TrimEnd('/');
 			}
 			else
 			{
 				int offsetStart = requestUri.Substring(1).IndexOf('/');
 				return (offsetStart != -1)
 					? requestUri.Substring(1, offsetStart)
-					: string.Empty;
+					: requestUri.Substring(1);
 			}
 		}
 	}
