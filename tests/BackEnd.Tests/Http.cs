@@ -91,9 +91,9 @@ namespace BackEnd.Tests
 		}
 
 		/// <summary>
-		/// Writes each piece as a packet of its own, then reads one answer.
+		/// Writes each piece as a packet of its own.
 		/// </summary>
-		public static Response Exchange(NetworkStream stream, params string[] pieces)
+		public static void Write(NetworkStream stream, params string[] pieces)
 		{
 			foreach (string piece in pieces)
 			{
@@ -102,6 +102,14 @@ namespace BackEnd.Tests
 				stream.Flush();
 				Thread.Sleep(50);
 			}
+		}
+
+		/// <summary>
+		/// Writes each piece as a packet of its own, then reads one answer.
+		/// </summary>
+		public static Response Exchange(NetworkStream stream, params string[] pieces)
+		{
+			Write(stream, pieces);
 
 			string head = string.Empty;
 			while (!head.EndsWith("\r\n\r\n"))

@@ -349,16 +349,10 @@ namespace BackEnd.Tests
 		{
 			string directory = Http.Host(new Calculator());
 			string body = Http.Envelope(Http.Soap11, Ns, "Add", "<a>5</a><b>6</b>");
-			string[] pieces = new string[] { Http.Request("POST", "/" + directory + "/service.asmx", Ns + "Add", body, false) + "<more/>", "<more/>" };
-
 			using (TcpClient client = Http.Connect(WebServer.Port))
 			{
 				NetworkStream stream = client.GetStream();
-				foreach (string piece in pieces)
-				{
-					stream.Write(Encoding.UTF8.GetBytes(piece), 0, Encoding.UTF8.GetByteCount(piece));
-					Thread.Sleep(50);
-				}
+				Http.Write(stream, Http.Request("POST", "/" + directory + "/service.asmx", Ns + "Add", body, false) + "<more/>", "<more/>");
 
 				Assert.Equal(-1, stream.ReadByte()); // closed, not left open until the read times out
 			}
