@@ -17,7 +17,7 @@ namespace NORRIZO.WebServer
 
 	  private HttpRequestBody requestBody;
 
-	  private byte[] forBody;
+	  private byte[] bodyData;
 
 	  private int bodyLength;
 
@@ -94,7 +94,7 @@ namespace NORRIZO.WebServer
 
     #region Public methods
 
-    public void Close(DirectoryType how) {
+    public void Close(DirectionType how) {
 
       lock(this.socket) {
 
@@ -104,15 +104,15 @@ namespace NORRIZO.WebServer
 
           switch (how) {
 
-            case DirectoryType.Both:
+            case DirectionType.Both:
               this.socket.Shutdown(SocketShutdown.Both);
               break;
 
-            case DirectoryType.Send:
+            case DirectionType.Send:
               this.socket.Shutdown(SocketShutdown.Send);
               break;
 
-            case DirectoryType.Receive:
+            case DirectionType.Receive:
               this.socket.Shutdown(SocketShutdown.Receive);
               break;
 
@@ -140,7 +140,7 @@ namespace NORRIZO.WebServer
 
       } else {
 
-        this.Close(DirectoryType.Receive);
+        this.Close(DirectionType.Receive);
 
         return false;
       }
@@ -160,7 +160,7 @@ namespace NORRIZO.WebServer
       if (packet == null || packet.Length == 0) {
 
         // Close connection when peer closes connection.
-        this.Close(DirectoryType.Both);
+        this.Close(DirectionType.Both);
 
         return;
       }
@@ -185,8 +185,8 @@ namespace NORRIZO.WebServer
 
               this.bodyLength = packet.Length - this.header.BytesParsed;
 
-              this.forBody = new byte[bodyLength];
-              Array.Copy(packet, this.header.BytesParsed, this.forBody, 0, bodyLength);
+              this.bodyData = new byte[bodyLength];
+              Array.Copy(packet, this.header.BytesParsed, this.bodyData, 0, bodyLength);
 
             } else {
               this.requestBody = null;
@@ -207,18 +207,18 @@ namespace NORRIZO.WebServer
             packet = null;
           }
         } else {
-          this.forBody = packet;
+          this.bodyData = packet;
         }
 
         if (this.requestBody != null) {
-          switch (this.requestBody.Process(this.forBody, bodyLength)) {
+          switch (this.requestBody.Process(this.bodyData, bodyLength)) {
             case HttpRequestBody.ProcessResult.Finished:
               this.HandleRequest(header, requestBody);
               this.requestBody = null;
               this.header = new HttpHeader(this);
               break;
             case HttpRequestBody.ProcessResult.Overflow:
-              this.Close(DirectoryType.Both);
+              this.Close(DirectionType.Both);
               this.header = new HttpHeader(this);
               this.requestBody = null;
               break;
@@ -242,7 +242,7 @@ namespace NORRIZO.WebServer
 
         this.logRecord.ClearVolatileData();
       } catch (Exception) {
-	      this.Close(DirectoryType.Both);
+	      this.Close(DirectionType.Both);
       }
     }
     
@@ -260,7 +260,7 @@ namespace NORRIZO.WebServer
 
         } catch (Exception) {
 
-          this.Close(DirectoryType.Both);
+          this.Close(DirectionType.Both);
 
           return false;
         }
@@ -295,13 +295,13 @@ namespace NORRIZO.WebServer
         if (reply.HasBody && this.WriteData(Encoding.ASCII.GetBytes(body))) { // Send the body
 
           if (statusCode >= 300) {
-            this.Close(DirectoryType.Both); // close connection always for status codes >= 300
+            this.Close(DirectionType.Both); // close connection always for status codes >= 300
           }
 
           returnStatus = true;
 
         } else if (reply.HasBody) { // Error sending reply body, close connection
-          this.Close(DirectoryType.Both);
+          this.Close(DirectionType.Both);
 
         } else {
           returnStatus = true;
@@ -309,7 +309,7 @@ namespace NORRIZO.WebServer
 
       } else { // Error sending response, close connection
 
-        this.Close(DirectoryType.Both);
+        this.Close(DirectionType.Both);
       }
 
       return returnStatus;
@@ -322,7 +322,7 @@ namespace NORRIZO.WebServer
     #endregion
 
     #region Enums
-    public enum DirectoryType {
+    public enum DirectionType {
       Send,
       Receive,
       Both

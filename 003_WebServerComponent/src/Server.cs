@@ -10,7 +10,7 @@ namespace NORRIZO.WebServer
 {
 	#region EventArg Classes
 
-	public class HostInfoEventArgs : EventArgs	//' Argument class for the HostInfo event.
+	public class HostInfoEventArgs : EventArgs	// Argument class for the HostInfo event.
 	{
 		string			hostName;
 		IPAddress[]		addresses;
@@ -32,7 +32,7 @@ namespace NORRIZO.WebServer
 		}
 	}
 
-	public class StateChangedEventArgs : EventArgs	//' Argument class for the StateChanged event.
+	public class StateChangedEventArgs : EventArgs	// Argument class for the StateChanged event.
 	{
 		string state;
 
@@ -47,7 +47,7 @@ namespace NORRIZO.WebServer
 		}
 	}
 
-	public class LastErrorEventArgs : EventArgs		//' Argument class for the LastError event.
+	public class LastErrorEventArgs : EventArgs		// Argument class for the LastError event.
 	{
 		string error;
 
@@ -75,9 +75,9 @@ namespace NORRIZO.WebServer
 
 		#region Public member variables
 
-		public event HostInfoEventHandler HostInfo;		//' Event raised when host info values has been obtained.
-		public event StateChangeEventHandler StateChange; //' Event raised when the state of the server changes.
-		public event LastErrorEventHandler LastError;	//' Event raised when a socket error occur.
+		public event HostInfoEventHandler HostInfo;		// Event raised when host info values has been obtained.
+		public event StateChangeEventHandler StateChange; // Event raised when the state of the server changes.
+		public event LastErrorEventHandler LastError;	// Event raised when a socket error occur.
 
 		#endregion
 
@@ -146,12 +146,12 @@ namespace NORRIZO.WebServer
 
 		#region Private methods
 
-		private void ServerThread()	//' The actual listener thread.
+		private void ServerThread()	// The actual listener thread.
 		{
 			Hashtable	connections = new Hashtable();	// The active connections, stored for 'select' check.
 
-			ArrayList	webserveSocket = null;				// The sockets that be monitored for periods of time, to assure that they are responsive.
-			ArrayList	checkWriteList = null;
+			ArrayList	checkReadList = null;				// The sockets that be monitored for periods of time, to assure that they are responsive.
+			ArrayList	checkErrorList = null;
 		    
 			if(HostInfo != null)
 				HostInfo(this, new HostInfoEventArgs(Dns.GetHostName(), IPHelper.GetLocalIPAddresses()));
@@ -182,22 +182,22 @@ namespace NORRIZO.WebServer
 					while(serverThreadRun)
 					{
 						// Build the Hashtable data, from where to pik active connections and listen sockets.
-						webserveSocket =  new ArrayList(connections.Count + 1);
+						checkReadList =  new ArrayList(connections.Count + 1);
 						
 						foreach(DictionaryEntry entry in connections)
 						{
-							webserveSocket.Add(((HttpConnection) entry.Value).Socket);
+							checkReadList.Add(((HttpConnection) entry.Value).Socket);
 						}
 						
-						webserveSocket.Add(serverSocket);
+						checkReadList.Add(serverSocket);
 
-						checkWriteList = (ArrayList) webserveSocket.Clone();
+						checkErrorList = (ArrayList) checkReadList.Clone();
 
-						Socket.Select(webserveSocket, null, checkWriteList, selectTimeout);
+						Socket.Select(checkReadList, null, checkErrorList, selectTimeout);
 
-						// Go through sockets in the checkWriteList hashtable list, to see if any of them have been shut down - so it
+						// Go through sockets in the checkErrorList hashtable list, to see if any of them have been shut down - so it
 						// can be properly handled.
-						foreach(Socket socket in checkWriteList)
+						foreach(Socket socket in checkErrorList)
 						{
 							if(socket == serverSocket)
 								serverThreadRun = false;
@@ -205,8 +205,8 @@ namespace NORRIZO.WebServer
 								connections.Remove(socket);
 						}
 
-						// Go through sockets in the webserveSocket hashtable list, to monitor for data/new connections.
-						foreach(Socket socket in webserveSocket)
+						// Go through sockets in the checkReadList hashtable list, to monitor for data/new connections.
+						foreach(Socket socket in checkReadList)
 						{
 							if(socket == serverSocket) // New connection has arrived (accept it).
 							{
@@ -245,7 +245,7 @@ namespace NORRIZO.WebServer
 					// Disconnect all active clients
 					foreach(DictionaryEntry d in connections)
 					{
-						((HttpConnection) d.Value).Close(HttpConnection.DirectoryType.Both);
+						((HttpConnection) d.Value).Close(HttpConnection.DirectionType.Both);
 					}
 
 					if(firewallHandler != null)

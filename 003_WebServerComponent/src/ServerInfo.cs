@@ -2,7 +2,7 @@ using System;
 
 namespace NORRIZO.WebServer
 {
-	public class ServerInfo //' State Class which provides useful properties and functions to get information about a server.
+	public class ServerInfo // State Class which provides useful properties and functions to get information about a server.
 	{
 		private Server server;
 

@@ -6,7 +6,7 @@ namespace NORRIZO.WebServer
 {
 	public class WsdlNamespaceManager : XmlNamespaceManager
 	{
-		private string generatorPrefixPrefix;
+		private string generatorPrefix;
         private int generatorIndex = 1;
         private ArrayList generatedPrefixes = new ArrayList();
 
@@ -23,7 +23,7 @@ namespace NORRIZO.WebServer
 
 			if (prefix == null || string.Empty == prefix)
             {
-				prefix = generatorPrefixPrefix + generatorIndex;
+				prefix = generatorPrefix + generatorIndex;
                 AddNamespace(prefix, uri);
                 generatedPrefixes.Add(prefix);
                 generatorIndex++;
@@ -32,7 +32,7 @@ namespace NORRIZO.WebServer
 
 		public string GeneratorPrefix
 		{
-			set { generatorPrefixPrefix = value; }
+			set { generatorPrefix = value; }
 		}
 
 		public IList GetGeneratedPrefixes()
