@@ -386,7 +386,7 @@ namespace NORRIZO.WebServer
 				// Get actual content length out of HTTP header
 				contentLength = int.Parse(lineOrig.Substring(15).Trim(), CultureInfo.InvariantCulture);
 				// Store final wish if request has a body at all
-				hasBody = (contentLength > 0) ? true : false;
+				hasBody = contentLength > 0;
 				return;
 			}
 			

@@ -58,7 +58,7 @@ namespace NORRIZO.WebServer
         this.disposeInfo = type.GetMethod("Dispose", BindingFlags.Public | BindingFlags.Instance);
 
         if (found) {
-          this.className = type.Name.ToString();
+          this.className = type.Name;
         }
       }
       return found;
@@ -157,7 +157,7 @@ namespace NORRIZO.WebServer
     #endregion
 
     public override string ToString() {
-      return this.className.ToString();
+      return this.className;
     }
 
     public byte[] GenerateWsdl() {
@@ -239,7 +239,7 @@ namespace NORRIZO.WebServer
       }
 
       writer.WriteStartElement("wsdl", "portType", null);
-      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()) + "Soap");
+      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className) + "Soap");
 
       foreach(WebServiceMethod wsMethod in wsm) {
         writer.WriteStartElement("wsdl", "operation", null);
@@ -256,8 +256,8 @@ namespace NORRIZO.WebServer
       writer.WriteEndElement();
 
       writer.WriteStartElement("wsdl", "binding", null);
-      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()) + "Soap");
-      writer.WriteAttributeString("type", "tns:" + WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()) + "Soap");
+      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className) + "Soap");
+      writer.WriteAttributeString("type", "tns:" + WsdlGenerator.NormalizeGenericTypeName(this.className) + "Soap");
       writer.WriteStartElement("soap", "binding", null);
       writer.WriteAttributeString("transport", "http://schemas.xmlsoap.org/soap/http");
       writer.WriteAttributeString("style", "document");
@@ -285,10 +285,10 @@ namespace NORRIZO.WebServer
         
       writer.WriteEndElement();
       writer.WriteStartElement("wsdl", "service", null);
-      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()));
+      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className));
       writer.WriteStartElement("wsdl", "port", null);
-      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()) + "Soap");
-      writer.WriteAttributeString("binding", "tns:" + WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()) + "Soap");
+      writer.WriteAttributeString("name", WsdlGenerator.NormalizeGenericTypeName(this.className) + "Soap");
+      writer.WriteAttributeString("binding", "tns:" + WsdlGenerator.NormalizeGenericTypeName(this.className) + "Soap");
       writer.WriteStartElement("soap", "address", null);
 
       string serviceLocation = "http://" + System.Net.Dns.GetHostName();
@@ -297,7 +297,7 @@ namespace NORRIZO.WebServer
         serviceLocation +=  ":" + WebServerConfiguration.ServerPort.ToString(System.Globalization.CultureInfo.InvariantCulture);
       }
 
-      serviceLocation +=  "/" + this.virtualDirectory + "/" + WsdlGenerator.NormalizeGenericTypeName(this.className.ToString()) + ".asmx";
+      serviceLocation +=  "/" + this.virtualDirectory + "/" + WsdlGenerator.NormalizeGenericTypeName(this.className) + ".asmx";
       writer.WriteAttributeString("location", serviceLocation);
       writer.WriteEndElement();
       writer.WriteEndElement();

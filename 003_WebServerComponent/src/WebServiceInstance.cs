@@ -94,7 +94,6 @@ namespace NORRIZO.WebServer
 				object[] parameters = Deserialize(webServiceMethod, requestHeader, requestBody);
 				object o = webServiceMethod.Invoke(webServiceInstance, parameters);
 			
-				responseBody = new byte[0];
 				responseBody = Serialize(webServiceMethod, o, parameters, requestHeader);
 
 				// Build header
@@ -132,8 +131,6 @@ namespace NORRIZO.WebServer
 		
 		private object[] Deserialize(WebServiceMethod method, HttpHeader request, HttpRequestBody requestBody)
 		{
-			object[] parameters = null;
-
 			XmlTextReader textReader = new XmlTextReader(new StreamReader(new MemoryStream(requestBody.GetPayload()), Encoding.UTF8));
 			textReader.DtdProcessing = DtdProcessing.Ignore;
 			textReader.MoveToContent();
@@ -161,9 +158,7 @@ namespace NORRIZO.WebServer
 			textReader.ReadStartElement("Body", request.SerializationNamespace);
 			textReader.MoveToContent();
 
-			parameters = method.DeserializeParameters(textReader);
-
-			return parameters;
+			return method.DeserializeParameters(textReader);
 		}
 		
 		private byte[] Serialize(WebServiceMethod method, object o, object[] parameters, HttpHeader request) 
@@ -362,7 +357,7 @@ namespace NORRIZO.WebServer
 				else {
 					elementName = WsdlGenerator.ClrTypeToWsdlType(o.GetType().GetElementType(), false);
 					if (elementName == null || elementName.Length == 0) {
-						elementName = o.GetType().GetElementType().Name.ToString();
+						elementName = o.GetType().GetElementType().Name;
 					}
 				}
 

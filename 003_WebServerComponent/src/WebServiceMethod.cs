@@ -54,7 +54,7 @@ namespace NORRIZO.WebServer
 		/// </summary>
 		public override string ToString()
 		{
-			return methodInfo.Name.ToString();
+			return methodInfo.Name;
 		}
 
 		private static Type RefTypeDereffed(Type refType)
@@ -129,7 +129,7 @@ namespace NORRIZO.WebServer
 						}
 						// if paramIndex still equals -1, find no matching parameter 
 						if (paramIndex == -1)
-							throw new DeserializationException("Unknown parameter was used with: "+methodInfo.Name.ToString());
+							throw new DeserializationException("Unknown parameter was used with: "+methodInfo.Name);
 					}
 					
 					// Deserialize this parameter into the result array
@@ -142,7 +142,7 @@ namespace NORRIZO.WebServer
 			catch (Exception ex)
 			{
 				throw new DeserializationException("Error while deserializing parameters of method: " +
-					methodInfo.Name.ToString() + " see inner exception for details.",ex);
+					methodInfo.Name + " see inner exception for details.",ex);
 			}
 			
 			return parameters;
@@ -213,7 +213,7 @@ namespace NORRIZO.WebServer
 			
 			// Create request element
 			writer.WriteStartElement("s","element",null);
-			writer.WriteAttributeString("name",methodInfo.Name.ToString());
+			writer.WriteAttributeString("name",methodInfo.Name);
 			writer.WriteStartElement("s","complexType",null);
 
 			// Don't create the sequence, if there are no non-out-params
@@ -243,7 +243,7 @@ namespace NORRIZO.WebServer
 
 			// Create response element
 			writer.WriteStartElement("s","element",null);
-			writer.WriteAttributeString("name",methodInfo.Name.ToString()+"Response");
+			writer.WriteAttributeString("name",methodInfo.Name+"Response");
 			writer.WriteStartElement("s","complexType",null);
 
 			// Don't create a sequence, if there will be no parameters
@@ -335,7 +335,7 @@ namespace NORRIZO.WebServer
 			}
 			else if (type.IsClass || type.IsAnsiClass || type.IsEnum)
 			{
-				complexTypes.Push(new StackElement(type.Name.ToString(),type));
+				complexTypes.Push(new StackElement(type.Name,type));
 
 				string referencedType;
 				if (namespaces.TryGetReferencedTypeForTypeWithCustomSchema(type, out referencedType))
@@ -344,7 +344,7 @@ namespace NORRIZO.WebServer
 				}
 				else
 				{
-					writer.WriteAttributeString("type","tns:"+WsdlGenerator.NormalizeGenericTypeName(type.Name.ToString()));
+					writer.WriteAttributeString("type","tns:"+WsdlGenerator.NormalizeGenericTypeName(type.Name));
 				}
 			}
 			else
@@ -403,7 +403,7 @@ namespace NORRIZO.WebServer
 							{
 								typeName = WsdlGenerator.ClrTypeToWsdlType(element.ElementType.GetElementType(),false);
 								if ( (typeName == null) || (typeName.Length == 0) )
-									typeName = element.ElementType.GetElementType().Name.ToString();
+									typeName = element.ElementType.GetElementType().Name;
 							}
 
 							GenerateWSDLPass1(typeName,element.ElementType.GetElementType(),true,writer,complexTypes,namespaces,schemas);
@@ -531,8 +531,7 @@ namespace NORRIZO.WebServer
 		/// <returns></returns>
 		public object Invoke(object instance, object[] parameters)
 		{
-			object justForDebugging = methodInfo.Invoke(instance, parameters) ;
-			return justForDebugging;
+			return methodInfo.Invoke(instance, parameters);
 		}
 
 	}

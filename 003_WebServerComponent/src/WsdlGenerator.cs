@@ -169,7 +169,7 @@ namespace NORRIZO.WebServer
 			
 			Type elementType = null;
 			if (arrayType.Namespace != null)
-				elementType = Type.GetType(arrayType.Namespace.ToString() + "." + arrayTypeName) ;
+				elementType = Type.GetType(arrayType.Namespace + "." + arrayTypeName) ;
 				
 			if (elementType != null) 
 			{
