@@ -30,7 +30,7 @@ namespace NORRIZO.WSDiscovery
         /// <summary>
         /// Gets the discovery proxy's address and the endpoint to send to.
         /// </summary>
-        internal static void GetProxyAddres(ref Address address, ref IPEndPoint endPoint)
+        internal static void GetProxyAddress(ref Address address, ref IPEndPoint endPoint)
         {
             lock (proxyLock)
             {

@@ -6,7 +6,7 @@ namespace NORRIZO.WSDiscovery
 {
     public class ProbeMatchMessageBody : Body
     {
-        private System.Collections.Generic.List<ServiceInfo> matches;
+        private List<ServiceInfo> matches;
 
         internal ProbeMatchMessageBody()
         {
@@ -45,9 +45,9 @@ namespace NORRIZO.WSDiscovery
                     if (reader.LocalName.Equals("ProbeMatch"))
                     {
                         reader.ReadStartElement();
-                        ServiceInfo pmm = new ServiceInfo();
-                        pmm.Deserialize(reader);
-                        this.matches.Add(pmm);
+                        ServiceInfo probeMatch = new ServiceInfo();
+                        probeMatch.Deserialize(reader);
+                        this.matches.Add(probeMatch);
                     }
                     else
                     {

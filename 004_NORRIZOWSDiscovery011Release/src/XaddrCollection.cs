@@ -23,13 +23,13 @@ namespace NORRIZO.WSDiscovery
 		{
 			// according to the protocoll, the single xaddrs
 			// have to be separated by spaces
-			bool first = false; ;
+			bool afterFirst = false;
 			foreach (Uri uri in this)
 			{
-				if (first)
+				if (afterFirst)
 					writer.WriteString(" ");
 				writer.WriteString(uri.ToString());
-				first = true;
+				afterFirst = true;
 			}
 		}
 

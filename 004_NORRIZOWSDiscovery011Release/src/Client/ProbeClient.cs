@@ -148,17 +148,17 @@ namespace NORRIZO.WSDiscovery.Client
             
             if (ClientRepository.IsProxyAddressValid)
             {
-                NORRIZO.WSAddressing.Address addr = new NORRIZO.WSAddressing.Address();
-                System.Net.IPEndPoint daEndpoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
-                ClientRepository.GetProxyAddres(ref addr, ref daEndpoint);
-                To saveTo = probeMessage.Header.To;
-                probeMessage.Header.To = new To(addr.Value);
+                Address proxyAddress = new Address();
+                IPEndPoint proxyEndPoint = new IPEndPoint(IPAddress.Any, 0);
+                ClientRepository.GetProxyAddress(ref proxyAddress, ref proxyEndPoint);
+                To originalTo = probeMessage.Header.To;
+                probeMessage.Header.To = new To(proxyAddress.Value);
                                 
                 // Try to send to remote proxy address. If it fails, reset the remote directory
                 // service address and send a multicast again...
-                if (!messageTransceiver.SendTo(daEndpoint, probeMessage))
+                if (!messageTransceiver.SendTo(proxyEndPoint, probeMessage))
                 {
-                    probeMessage.Header.To = saveTo;
+                    probeMessage.Header.To = originalTo;
                     ClientRepository.ProxyAddressReset();                    
                     messageTransceiver.SendMulticast(probeMessage);
                 }

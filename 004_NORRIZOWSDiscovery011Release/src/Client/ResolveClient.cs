@@ -98,7 +98,7 @@ namespace NORRIZO.WSDiscovery.Client
 				proxyAddress = new Address();
 				proxyEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
-				ClientRepository.GetProxyAddres(ref proxyAddress, ref proxyEndPoint);
+				ClientRepository.GetProxyAddress(ref proxyAddress, ref proxyEndPoint);
 
 				originalTo = resolveMessage.Header.To;
 				resolveMessage.Header.To = new To(proxyAddress.Value);

@@ -20,17 +20,17 @@ namespace NORRIZO.WSDiscovery.Utilities
 			return null;
 		}
 
-		internal static void SplitQname(string qName, out string name, out string ns)
+		internal static void SplitQname(string qName, out string name, out string prefix)
 		{
 			int indexOfColon = qName.IndexOf(':');
 			if (indexOfColon==-1)
 			{
-				ns   = String.Empty;
+				prefix = String.Empty;
 				name = qName;
 			}
 			else 
 			{
-				ns   = qName.Substring(0, indexOfColon);
+				prefix = qName.Substring(0, indexOfColon);
 				name = qName.Substring(indexOfColon+1);
 			}
 		}
@@ -72,7 +72,7 @@ namespace NORRIZO.WSDiscovery.Utilities
 			System.Net.IPAddress[] localIPAddresses = null;
 			UInt32 bytesNeeded = (UInt32) Marshal.SizeOf(typeof(_MIB_IPADDRTABLE));
 			
-			IntPtr buffer = Marshal.AllocCoTaskMem((System.Int32) bytesNeeded);
+			IntPtr buffer = Marshal.AllocCoTaskMem((int) bytesNeeded);
 			UInt32 result = GetIpAddrTable(buffer, ref bytesNeeded, false);
 			if (result == ERROR_INSUFFICIENT_BUFFER) 
 			{
