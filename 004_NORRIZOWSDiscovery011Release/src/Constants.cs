@@ -55,8 +55,6 @@ namespace NORRIZO.WSDiscovery
 				multicastAddressIPV6 = new IPEndPoint(IPAddress.Parse("0:0:0:0:0:0:0:1"), 3702);
 			socketPollIntervalInMs = 500;
 			random = new Random();
-			numberOfAnnouncements = 3;
-			appTimerInMSec = 500;
 		}
 
 		/// <summary>
@@ -219,7 +217,7 @@ namespace NORRIZO.WSDiscovery
 
 		internal static TimeSpan MaxAgeSendMessages
 		{
-			get { return Constants.maxAgeDuplicateMessages; }
+			get { return Constants.maxAgeSendMessages; }
 		}
 
 		internal static int AppTimeoutInMSec

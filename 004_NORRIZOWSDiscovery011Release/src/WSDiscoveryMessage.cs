@@ -58,7 +58,7 @@ namespace NORRIZO.WSDiscovery
                 if (ms.Length != ms.Capacity)
                 {
                     result = new byte[ms.Length];
-                    Array.Copy(ms.GetBuffer(), (Int32)0, result, (Int32)0, ms.Length);
+                    Array.Copy(ms.GetBuffer(), 0, result, 0, ms.Length);
                 }
                 else
                     result = ms.GetBuffer();

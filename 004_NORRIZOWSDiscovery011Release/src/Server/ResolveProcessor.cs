@@ -48,9 +48,7 @@ namespace NORRIZO.WSDiscovery.Server
 			{
 				metaData.Lock();
 
-				ResolveMatchMessage resolveMatchMessage;
-
-				resolveMatchMessage = new ResolveMatchMessage();
+				ResolveMatchMessage resolveMatchMessage = new ResolveMatchMessage();
 				resolveMatchMessage.Header.RelatesTo = resolveMessage.Header.Id;
 				resolveMatchMessage.Header.ApplicationSequence = applicationSequenceGenerator.GetNewApplicationSequence();
 
@@ -73,8 +71,6 @@ namespace NORRIZO.WSDiscovery.Server
 				else
 					messageTransceiver.SendTo(resolveMatchMessage.Header.To.Value, resolveMatchMessage);
 			}
-			catch
-			{ throw; }
 			finally
 			{
 				metaData.Unlock();
@@ -104,7 +100,7 @@ namespace NORRIZO.WSDiscovery.Server
 		/// <returns>True if message is a ResolveMessage, else false.</returns>
 		public override bool Filter(WSDiscoveryMessage message)
 		{
-			return !(message is ResolveMessage) ? false : true;
+			return message is ResolveMessage;
 		}
 
 		/// <summary>
