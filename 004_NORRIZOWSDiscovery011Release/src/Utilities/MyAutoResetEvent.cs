@@ -4,7 +4,7 @@ namespace NORRIZO.WSDiscovery.Utilities
 {
 	internal class MyAutoResetEvent
 	{
-		public const int WaitTimeout = 258;
+		public const int WaitTimeout = WaitHandle.WaitTimeout;
 		private AutoResetEvent _autoResetEvent;
 
 		public MyAutoResetEvent(bool initialState)
