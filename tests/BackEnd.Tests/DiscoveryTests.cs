@@ -109,7 +109,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void D2_ServiceSaysHelloWhenHostedAgainOnMetadataUpdateAndByeWhenRemoved()
+		public void ServiceSaysHelloWhenHostedAgainOnMetadataUpdateAndByeWhenRemoved()
 		{
 			using (Collector collector = new Collector())
 			{
@@ -133,7 +133,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void D3_D4_ProbeClientFindsTheServiceByTypeAndScopeAndResolveClientResolvesIt()
+		public void ProbeClientFindsTheServiceByTypeAndScopeAndResolveClientResolvesIt()
 		{
 			string directory = Http.Host(new Thermometer());
 			try
@@ -196,7 +196,7 @@ namespace BackEnd.Tests
 		[InlineData("", "http://tests.norrizo/building/floor1", "http://example.org/unknownRule", false)]
 		[InlineData("Thermometer Printer", "", null, false)]
 		[InlineData("", "", null, true)]
-		public void D2_ServiceAnswersTheProbesItMatches(string types, string scopes, string matchBy, bool matches)
+		public void ServiceAnswersTheProbesItMatches(string types, string scopes, string matchBy, bool matches)
 		{
 			string directory = Http.Host(new Thermometer());
 			try
@@ -229,7 +229,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void D5_TransceiverDropsRepeatsAndOutlivesBadDatagramsAndFailingProcessors()
+		public void TransceiverDropsRepeatsAndOutlivesBadDatagramsAndFailingProcessors()
 		{
 			using (MessageTransceiver receiver = new MessageTransceiver())
 			using (MessageTransceiver sender = new MessageTransceiver())
@@ -255,7 +255,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void D5_SendAfterTheTransceiverIsDisposedFailsWithoutThrowing()
+		public void SendAfterTheTransceiverIsDisposedFailsWithoutThrowing()
 		{
 			MessageTransceiver transceiver = new MessageTransceiver();
 			transceiver.Initialize();
@@ -265,7 +265,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void D5_RepeatsAreRememberedForTheStoresMaxAge()
+		public void RepeatsAreRememberedForTheStoresMaxAge()
 		{
 			MessageId old = new MessageId(new Uri("uuid:" + Guid.NewGuid()));
 			MessageId expired = new MessageId(new Uri("uuid:" + Guid.NewGuid()));

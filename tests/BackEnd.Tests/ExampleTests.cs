@@ -42,7 +42,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void E1_ServerProgramAnswersSoapCallsIsFoundByAProbeAndEndsOnEnter()
+		public void ServerProgramAnswersSoapCallsIsFoundByAProbeAndEndsOnEnter()
 		{
 			Process server = StartServer();
 			try
@@ -72,7 +72,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void E2_ClientExamplePrintsTheServersAddress()
+		public void ClientExamplePrintsTheServersAddress()
 		{
 			Process server = StartServer();
 			try

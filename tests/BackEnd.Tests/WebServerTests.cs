@@ -68,7 +68,7 @@ namespace BackEnd.Tests
 		private static List<Server> keptAlive = new List<Server>();
 
 		[Fact]
-		public void W1_SoapCallAnswersMethodResult()
+		public void SoapCallAnswersMethodResult()
 		{
 			string directory = Http.Host(new Calculator());
 
@@ -79,7 +79,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W1_Soap12RefAndOutParametersFollowTheResult()
+		public void Soap12RefAndOutParametersFollowTheResult()
 		{
 			string directory = Http.Host(new Calculator());
 
@@ -99,7 +99,7 @@ namespace BackEnd.Tests
 		[Theory]
 		[InlineData("<h:Auth xmlns:h=\"urn:h\">k</h:Auth><h:Trace xmlns:h=\"urn:h\">1</h:Trace>")]
 		[InlineData("\r\n  <h:Auth xmlns:h=\"urn:h\">k</h:Auth>\r\n ")]
-		public void W1_SoapHeaderIsSkippedWhole(string headerEntries)
+		public void SoapHeaderIsSkippedWhole(string headerEntries)
 		{
 			string directory = Http.Host(new Calculator());
 			string envelope = Http.Envelope(Http.Soap11, Ns, "Add", "<a>2</a><b>3</b>").Replace("<soap:Body>", "<soap:Header>" + headerEntries + "</soap:Header>\r\n <soap:Body>");
@@ -111,7 +111,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W1_DecimalResultIsWrittenAsItsValue()
+		public void DecimalResultIsWrittenAsItsValue()
 		{
 			string directory = Http.Host(new Calculator());
 
@@ -121,7 +121,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W1_RequestWithADocumentTypeDeclarationGivesFault500()
+		public void RequestWithADocumentTypeDeclarationGivesFault500()
 		{
 			string directory = Http.Host(new Calculator());
 			string envelope = Http.Envelope(Http.Soap11, Ns, "Add", "<a>&two;</a><b>3</b>").Replace("?>", "?><!DOCTYPE soap:Envelope [<!ENTITY two \"2\">]>");
@@ -136,7 +136,7 @@ namespace BackEnd.Tests
 		[InlineData("Subtract", "<a>1</a><b>2</b>")]
 		[InlineData("Add", "<a>forty</a><b>2</b>")]
 		[InlineData("Add", "<a>1</a><c>2</c>")]
-		public void W1_UnknownMethodOrBadParameterGivesFault500(string method, string parameters)
+		public void UnknownMethodOrBadParameterGivesFault500(string method, string parameters)
 		{
 			string directory = Http.Host(new Calculator());
 
@@ -147,7 +147,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W2_GetAnswersWsdlAndUnknownDirectory404()
+		public void GetAnswersWsdlAndUnknownDirectory404()
 		{
 			string directory = Http.Host(new Calculator());
 
@@ -161,7 +161,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W2_ServiceLocationWithoutTrailingSlashAnswersItsWsdl()
+		public void ServiceLocationWithoutTrailingSlashAnswersItsWsdl()
 		{
 			string directory = Http.Host(new Calculator());
 			string location = "/" + directory + "/Calculator.asmx\"";
@@ -175,7 +175,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W2_WsdlDescribesRefParameterOfTheServicesOwnType()
+		public void WsdlDescribesRefParameterOfTheServicesOwnType()
 		{
 			string directory = Http.Host(new Painter());
 
@@ -186,7 +186,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W3_HostsTypeFromAssemblyFileInItsOwnAppDomain()
+		public void HostsTypeFromAssemblyFileInItsOwnAppDomain()
 		{
 			string assemblyPath = Http.Beside("HostedService.dll");
 
@@ -226,7 +226,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W4_RemoveDisposesTheInstanceAndLaterRequestsGet404()
+		public void RemoveDisposesTheInstanceAndLaterRequestsGet404()
 		{
 			Calculator calculator = new Calculator();
 			string directory = Http.Host(calculator);
@@ -239,7 +239,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W4_ServiceClassEqualsOnlyAClassOfTheSameDirectory()
+		public void ServiceClassEqualsOnlyAClassOfTheSameDirectory()
 		{
 			WebServiceClass first = new WebServiceClass();
 			WebServiceClass second = new WebServiceClass();
@@ -252,7 +252,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W5_ServerInfoTellsPortAndLocations()
+		public void ServerInfoTellsPortAndLocations()
 		{
 			string directory = Http.Host(new Calculator());
 			Uri location = new Uri("http://" + Dns.GetHostName() + ":" + WebServer.Port + "/" + directory);
@@ -264,7 +264,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W6_ServerLifeCycleEventsAndPortInUse()
+		public void ServerLifeCycleEventsAndPortInUse()
 		{
 			// Servers of their own: each gives the SoapModule a new, empty WebServiceManager, and their
 			// finalizers would dispose it, so they are kept alive.
@@ -305,7 +305,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W7_ChunkedBodyThenWholeBodyOnOneKeepAliveConnection()
+		public void ChunkedBodyThenWholeBodyOnOneKeepAliveConnection()
 		{
 			string directory = Http.Host(new Calculator());
 			string path = "/" + directory + "/service.asmx";
@@ -330,7 +330,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W7_HeaderSplitAcrossPacketsWithTheBodyBehindIt()
+		public void HeaderSplitAcrossPacketsWithTheBodyBehindIt()
 		{
 			string directory = Http.Host(new Calculator());
 			string request = Http.Request("POST", "/" + directory + "/service.asmx", Ns + "Add", Http.Envelope(Http.Soap11, Ns, "Add", "<a>5</a><b>6</b>"), false);
@@ -345,7 +345,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W7_BodyLongerThanItsContentLengthClosesTheConnection()
+		public void BodyLongerThanItsContentLengthClosesTheConnection()
 		{
 			string directory = Http.Host(new Calculator());
 			string body = Http.Envelope(Http.Soap11, Ns, "Add", "<a>5</a><b>6</b>");
@@ -360,7 +360,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W8_EachRequestIsAppendedToTheAccessLog()
+		public void EachRequestIsAppendedToTheAccessLog()
 		{
 			string directory = Http.Host(new Calculator());
 
@@ -380,7 +380,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void W9_FirewallExceptionFailsQuietlyWithoutWindowsFirewall()
+		public void FirewallExceptionFailsQuietlyWithoutWindowsFirewall()
 		{
 			FirewallHandler firewallHandler = new FirewallHandler(WebServer.Port, FirewallHandler.PortTypes.Tcp, FirewallHandler.Scopes.All);
 
