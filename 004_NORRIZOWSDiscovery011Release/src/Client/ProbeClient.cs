@@ -199,9 +199,9 @@ namespace NORRIZO.WSDiscovery.Client
                 probeMatches.Add(probeMatch); 
             }
 
-            EventHandler<ProbeMatchEventArgs> l = ProbeMatchReceivedEvent;
-            if (l != null)
-                l(this, new ProbeMatchEventArgs(probeMatch));
+            EventHandler<ProbeMatchEventArgs> handler = ProbeMatchReceivedEvent;
+            if (handler != null)
+                handler(this, new ProbeMatchEventArgs(probeMatch));
         }
 
         private void Dispose(bool disposing)

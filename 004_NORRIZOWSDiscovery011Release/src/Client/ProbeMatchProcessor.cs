@@ -74,7 +74,7 @@ namespace NORRIZO.WSDiscovery.Client
 			}
 		}
 
-		internal ProbeMatchProcessor.ProbeMatchDelegate ProbeMatchHandler
+		internal ProbeMatchDelegate ProbeMatchHandler
 		{
 			set
 			{

@@ -84,16 +84,14 @@ namespace NORRIZO.WSDiscovery.Client
 			IPEndPoint proxyEndPoint;
 			To originalTo;
 
-			bool result = Initialize();
-			if (!result)
+			if (!Initialize())
 				return false;
 
 			resolveMessage = new ResolveMessage();
 			resolveMessage.Body.EndpointReference = _endpointReference;
 			_resolveMatchProcessor.RelatesTo = resolveMessage.Header.Id;
 
-			result = ClientRepository.IsProxyAddressValid;
-			if (result)
+			if (ClientRepository.IsProxyAddressValid)
 			{
 				proxyAddress = new Address();
 				proxyEndPoint = new IPEndPoint(IPAddress.Any, 0);
@@ -102,8 +100,7 @@ namespace NORRIZO.WSDiscovery.Client
 
 				originalTo = resolveMessage.Header.To;
 				resolveMessage.Header.To = new To(proxyAddress.Value);
-				result = _messageTransceiver.SendTo(proxyEndPoint, resolveMessage);
-				if (!result)
+				if (!_messageTransceiver.SendTo(proxyEndPoint, resolveMessage))
 				{
 					resolveMessage.Header.To = originalTo;
 					ClientRepository.ProxyAddressReset();
@@ -149,9 +146,9 @@ namespace NORRIZO.WSDiscovery.Client
 			{
 				_resolveMatches.Add(resolveMatch);
 			}
-			EventHandler<ResolveMatchEventArgs> @event = ResolveMatchReceivedEvent;
-			if (@event != null)
-				@event(this, new ResolveMatchEventArgs(resolveMatch));
+			EventHandler<ResolveMatchEventArgs> handler = ResolveMatchReceivedEvent;
+			if (handler != null)
+				handler(this, new ResolveMatchEventArgs(resolveMatch));
 		}
 
 

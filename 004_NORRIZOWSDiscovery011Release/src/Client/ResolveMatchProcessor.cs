@@ -74,7 +74,7 @@ namespace NORRIZO.WSDiscovery.Client
 			}
 		}
 
-		internal ResolveMatchProcessor.ResolveMatchDelegate ResolveMatchHandler
+		internal ResolveMatchDelegate ResolveMatchHandler
 		{
 			set
 			{
