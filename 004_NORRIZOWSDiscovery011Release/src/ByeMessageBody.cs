@@ -64,7 +64,9 @@ namespace NORRIZO.WSDiscovery
 						_endpointReference.Deserialize(reader);
 						break;
 					default:
-						Trace.TraceError("Unknown element in WS discovery soap message: " + reader.LocalName);
+						Trace.TraceError("Unknown element in WS discovery soap message: " + localName);
+						while (!reader.EOF && reader.NodeType != XmlNodeType.EndElement)
+							reader.Skip();
 						break;
 				}
 				reader.ReadEndElement();

@@ -99,9 +99,12 @@ namespace NORRIZO.WSDiscovery
 		/// <exception cref="InvalidOperationException">Sending failed</exception>
 		public void SendTo(Uri remoteAddress, WSDiscoveryMessage message)
 		{
-			IPAddress[] addresses = Dns.GetHostAddresses(remoteAddress.Host);
+			IPAddress address = null;
+			foreach (IPAddress candidate in Dns.GetHostAddresses(remoteAddress.Host))
+				if (address == null && candidate.AddressFamily == Constants.MulticastAddress.AddressFamily)
+					address = candidate;
 
-			if (addresses.Length == 0 || !SendTo(new IPEndPoint(addresses[0], remoteAddress.Port), message))
+			if (address == null || !SendTo(new IPEndPoint(address, remoteAddress.Port), message))
 				throw new InvalidOperationException("Sending to " + remoteAddress + " failed");
 		}
 

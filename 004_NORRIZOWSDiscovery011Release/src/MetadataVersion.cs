@@ -46,7 +46,7 @@ namespace NORRIZO.WSDiscovery
 			MetadataVersion matcher = obj as MetadataVersion;
 			if (matcher == null)
 			{
-				throw new InvalidCastException("The object is not of type " + this.GetType().ToString());
+				return false;
 			}
 			return metadataVersion.Equals(matcher.metadataVersion);
 		}

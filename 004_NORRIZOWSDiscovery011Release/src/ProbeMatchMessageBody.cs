@@ -53,6 +53,8 @@ namespace NORRIZO.WSDiscovery
                     {
                         System.Diagnostics.Trace.TraceError("Unknown element in WS discovery soap message: " + reader.LocalName);
                         reader.ReadStartElement();
+                        while (!reader.EOF && reader.NodeType != XmlNodeType.EndElement)
+                            reader.Skip();
                     }
 
                     reader.ReadEndElement();

@@ -62,6 +62,8 @@ namespace NORRIZO.WSDiscovery
 						default:
 							System.Diagnostics.Trace.TraceError("Unknown element in WS discovery soap message: " + reader.LocalName);
 							reader.ReadStartElement();
+							while (!reader.EOF && reader.NodeType != XmlNodeType.EndElement)
+								reader.Skip();
 							break;
 					}
 					reader.ReadEndElement();

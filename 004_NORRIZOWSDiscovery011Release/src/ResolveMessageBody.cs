@@ -51,7 +51,9 @@ namespace NORRIZO.WSDiscovery
                             this.endpointReference.Deserialize(reader);
                             break;
                         default:
-                            System.Diagnostics.Trace.TraceError("Unknown element in WS discovery soap message: " + reader.LocalName);
+                            System.Diagnostics.Trace.TraceError("Unknown element in WS discovery soap message: " + localName);
+                            while (!reader.EOF && reader.NodeType != XmlNodeType.EndElement)
+                                reader.Skip();
                             break;
                     }
 

@@ -240,7 +240,8 @@ namespace NORRIZO.WSDiscovery {
 						    break;
                         case "MetadataVersion":
                             reader.ReadStartElement();
-                            metadata = new MetadataDictionary();
+                            if (metadata == null)
+                                metadata = new MetadataDictionary();
                             metadata.Deserialize(reader);
 						    break;
 						default :
@@ -250,11 +251,15 @@ namespace NORRIZO.WSDiscovery {
                                 new XmlQualifiedName(reader.LocalName,
                                                      reader.NamespaceURI);
                             reader.ReadStartElement();
+                            if (metadata == null)
+                                metadata = new MetadataDictionary();
 
                             if (reader.IsStartElement())
                                 metadata[name] = reader.ReadInnerXml();
                             else
                                 metadata[name] = reader.ReadString();
+                            while (!reader.EOF && reader.NodeType != XmlNodeType.EndElement)
+                                reader.Skip();
                                 
                             break;
                     }

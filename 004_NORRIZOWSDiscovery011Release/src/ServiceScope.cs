@@ -11,7 +11,7 @@ namespace NORRIZO.WSDiscovery
     {
         private Uri scope;
 
-        static readonly Regex DottedPathSegmentRegex = new Regex("(\\\\\\.\\.\\\\)|(\\\\\\.\\.$)|(^\\.\\.\\\\)|(^\\.\\.$)|(\\\\\\.\\\\)|(\\\\\\.$)|(^\\.\\\\)|(^\\.$)");
+        static readonly Regex DottedPathSegmentRegex = new Regex("(/\\.\\./)|(/\\.\\.$)|(^\\.\\./)|(^\\.\\.$)|(/\\./)|(/\\.$)|(^\\./)|(^\\.$)");
 
         public ServiceScope(Uri scope)
         {
@@ -61,7 +61,7 @@ namespace NORRIZO.WSDiscovery
         {
             ServiceScope otherServiceScope = obj as ServiceScope;
             if (otherServiceScope == null)
-                throw new InvalidCastException("The object is not of type " + this.GetType().ToString());
+                return false;
 
             return MatchScopeByRfc2396(this.scope, otherServiceScope.scope);
         }
@@ -86,7 +86,7 @@ namespace NORRIZO.WSDiscovery
 
         public override int GetHashCode()
         {
-            return scope.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(scope.Scheme + ":" + scope.Authority);
         }
 
         public override string ToString()

@@ -23,7 +23,7 @@ namespace NORRIZO.WSDiscovery
         {
             ServiceType otherQn = obj as ServiceType;
             if (otherQn == null)
-                throw new InvalidCastException("The object is not of type " + this.GetType().ToString());
+                return false;
             
             return this.qName.Equals(otherQn.qName);
         }

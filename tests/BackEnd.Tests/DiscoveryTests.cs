@@ -170,6 +170,10 @@ namespace BackEnd.Tests
 				Assert.True(resolveMatched.WaitOne(3000));
 				Assert.Equal(probeMatch.EndpointReference.Address.Value, resolveClient.ResolveMatches[0].EndpointReference.Address.Value);
 				Assert.Equal(Location(directory), resolveClient.ResolveMatches[0].FirstXaddr);
+				IEnumerator<ServiceInfo> resolveMatches = resolveClient.ResolveMatches.GetEnumerator();
+				Assert.True(resolveClient.SendResolve());
+				Assert.True(resolveMatched.WaitOne(3000));
+				Assert.True(resolveMatches.MoveNext());
 
 				Assert.Empty(otherScope.ProbeMatches);
 				probeClient.ClearProbeMatches();

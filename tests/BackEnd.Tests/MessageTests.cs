@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml;
 using NORRIZO.WSAddressing;
 using NORRIZO.WSDiscovery;
@@ -59,18 +60,52 @@ namespace BackEnd.Tests
 			Assert.Equal(new ServiceType("Printer", "http://example.org/print"), back.Body.ServiceTypes[0]);
 		}
 
-		[Fact]
-		public void HeaderElementWithChildrenThatIsNotReadIsSkippedWhole()
+		[Theory]
+		[InlineData("Probe", "<wsa:MessageID>", "<wsa:ReplyTo><wsa:Address>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:Address></wsa:ReplyTo>")]
+		[InlineData("Probe", "</d:Probe>", "<x:Extension xmlns:x=\"urn:x\"><x:Part>1</x:Part></x:Extension>")]
+		[InlineData("ProbeMatches", "</d:ProbeMatches>", "<x:Extension xmlns:x=\"urn:x\"><x:Part>1</x:Part></x:Extension>")]
+		[InlineData("Resolve", "</d:Resolve>", "<x:Extension xmlns:x=\"urn:x\"><x:Part>1</x:Part></x:Extension>")]
+		[InlineData("ResolveMatches", "</d:ResolveMatches>", "<x:Extension xmlns:x=\"urn:x\">text<x:Part>1</x:Part></x:Extension>")]
+		[InlineData("Bye", "</d:Bye>", "<x:Extension xmlns:x=\"urn:x\"><x:Part>1</x:Part></x:Extension>")]
+		public void ElementWithChildrenThatIsNotReadIsSkippedWhole(string kind, string before, string element)
 		{
-			ProbeMessage probe = (ProbeMessage) Create("Probe");
-			string replyTo = "<wsa:ReplyTo><wsa:Address>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:Address></wsa:ReplyTo>";
-			string serialized = System.Text.Encoding.UTF8.GetString(probe.Serialize()).Replace("<wsa:MessageID>", replyTo + "<wsa:MessageID>");
-			Assert.Contains(replyTo, serialized);
+			WSDiscoveryMessage message = Create(kind);
+			string serialized = System.Text.Encoding.UTF8.GetString(message.Serialize());
+			string extended = serialized.Replace(before, element + before);
+			Assert.Contains(element, extended);
 
-			ProbeMessage back = (ProbeMessage) WSDiscoveryMessage.Deserialize(System.Text.Encoding.UTF8.GetBytes(serialized));
+			WSDiscoveryMessage back = WSDiscoveryMessage.Deserialize(System.Text.Encoding.UTF8.GetBytes(extended));
 
-			Assert.Equal(probe.Header.Id, back.Header.Id);
-			Assert.Equal(new ServiceType("Printer", "http://example.org/print"), back.Body.ServiceTypes[0]);
+			Assert.Equal(serialized, System.Text.Encoding.UTF8.GetString(back.Serialize()));
+		}
+
+		[Theory]
+		[InlineData("<d:MetadataVersion>")]
+		[InlineData("</d:ProbeMatch>")]
+		public void ExtensionElementOfAMatchIsKeptBeforeOrAfterTheMetadataVersion(string before)
+		{
+			XmlQualifiedName extension = new XmlQualifiedName("Extension", "urn:x");
+			string serialized = System.Text.Encoding.UTF8.GetString(Create("ProbeMatches").Serialize()).Replace(before, "<x:Extension xmlns:x=\"urn:x\"><x:Part>1</x:Part><x:Part>2</x:Part></x:Extension>" + before);
+
+			ProbeMatchMessage back = (ProbeMatchMessage) WSDiscoveryMessage.Deserialize(System.Text.Encoding.UTF8.GetBytes(serialized));
+
+			Assert.Equal(7u, back.Body.Matches[0].Metadata.MetadataVersion.Value);
+			Assert.Equal("X100", back.Body.Matches[0].Metadata[Model]);
+			Assert.Equal("1", back.Body.Matches[0].Metadata[extension]);
+		}
+
+		[Fact]
+		public void ScopesTypesAndVersionsCompareByTheirRules()
+		{
+			HashSet<ServiceScope> scopes = new HashSet<ServiceScope>();
+			scopes.Add(new ServiceScope("http://example.org/building/1"));
+
+			Assert.True(scopes.Contains(new ServiceScope("HTTP://EXAMPLE.ORG/building")));
+			Assert.True(new ServiceScope("urn:building/1/room").Equals(new ServiceScope("urn:building/1")));
+			Assert.False(new ServiceScope("urn:building/./1/room").Equals(new ServiceScope("urn:building/./1")));
+			Assert.False(new ServiceScope("urn:building/1").Equals(null));
+			Assert.False(new ServiceType("Printer").Equals("Printer"));
+			Assert.False(new MetadataVersion(7).Equals(null));
 		}
 
 		private static WSDiscoveryMessage Create(string kind)

@@ -65,7 +65,7 @@ namespace NORRIZO.WSDiscovery.Client
 			{
 				lock (_resolveMatchesLock)
 				{
-					return new ReadOnlyCollection<ServiceInfo>(_resolveMatches);
+					return new ReadOnlyCollection<ServiceInfo>(new List<ServiceInfo>(_resolveMatches));
 				}
 			}
 		}
