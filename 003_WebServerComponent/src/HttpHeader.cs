@@ -384,7 +384,7 @@ namespace NORRIZO.WebServer
 			if (lineUpper.StartsWith("CONTENT-LENGTH:")) 
 			{
 				// Get actual content length out of HTTP header
-				contentLength = int.Parse(lineOrig.Substring(15).Trim(), CultureInfo.InvariantCulture);
+				long.TryParse(lineOrig.Substring(15).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out contentLength);
 				// Store final wish if request has a body at all
 				hasBody = contentLength > 0;
 				return;

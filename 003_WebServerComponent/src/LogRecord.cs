@@ -79,8 +79,8 @@ namespace NORRIZO.WebServer
 				requestReceived.ToString("T",CultureInfo.InvariantCulture) + " " + 
 				clientIPAddress.ToString().PadRight(15) + ":" + 
 				clientTcpPort.ToString(CultureInfo.InvariantCulture).PadRight(6) + 
-				bytesReceived.ToString(CultureInfo.InvariantCulture).PadRight(6) + 
-				bytesSend.ToString(CultureInfo.InvariantCulture).PadRight(6) +
+				bytesReceived.ToString(CultureInfo.InvariantCulture).PadRight(5) + " " + 
+				bytesSend.ToString(CultureInfo.InvariantCulture).PadRight(5) + " " +
 				requestUri + " " +
 				(httpVersion == HttpHeader.HttpVersionType.Http10 ? "HTTP/1.0 " : "HTTP/1.1 ") + 
 				statusCode.ToString(CultureInfo.InvariantCulture);

@@ -156,10 +156,11 @@ namespace NORRIZO.WebServer
 			if(HostInfo != null)
 				HostInfo(this, new HostInfoEventArgs(Dns.GetHostName(), IPHelper.GetLocalIPAddresses()));
 
+			Socket serverSocket = null;
 			try
 			{
 				// Setup a basic TCP/IP server socket.
-				Socket serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 				serverSocket.Bind(new IPEndPoint(IPAddress.Any, WebServerConfiguration.ServerPort));
 				serverSocket.Listen(backlog);
@@ -202,7 +203,10 @@ namespace NORRIZO.WebServer
 							if(socket == serverSocket)
 								serverThreadRun = false;
 							else
+							{
+								((HttpConnection) connections[socket]).Close(HttpConnection.DirectionType.Both);
 								connections.Remove(socket);
+							}
 						}
 
 						// Go through sockets in the checkReadList hashtable list, to monitor for data/new connections.
@@ -255,6 +259,9 @@ namespace NORRIZO.WebServer
 			catch(SocketException socketException)
 			{
 				hasFailed = true;
+
+				if(serverSocket != null)
+					serverSocket.Close();
 				
 				threadStartedEvent.Set(); // signal main thread that started with exception
 				

@@ -428,6 +428,9 @@ namespace NORRIZO.WebServer
 				// Public new() property properties
 				foreach(PropertyInfo propertyInfo in propertyInfoArray) 
 				{
+					if (!propertyInfo.CanRead || propertyInfo.GetIndexParameters().Length > 0)
+						continue;
+
 					writer.WriteStartElement(propertyInfo.Name);
 					SerializeObject(o.GetType().GetProperty(propertyInfo.Name).GetValue(o, null), writer);
 					writer.WriteEndElement();

@@ -52,6 +52,15 @@ namespace NORRIZO.WebServer
 			// and Finalize can NEVER be called
 			if(disposing)
 			{
+				// Unload the app domains the instances were loaded in
+				foreach(OurAppDomain webServiceAppDomain in webServiceAppDomains.Values)
+				{
+					if (webServiceAppDomain != null)
+					{
+						OurAppDomain.Unload(webServiceAppDomain);
+					}
+				}
+
 				// From now on, no finalization calls
 				GC.SuppressFinalize(this);
 			}
@@ -151,7 +160,21 @@ namespace NORRIZO.WebServer
 
 			webServiceClass.VirtualDirectory = virtualDirectory;
 
-			if (webServiceClass.Load(classPath, typeName))
+			bool loaded = false;
+			try
+			{
+				loaded = webServiceClass.Load(classPath, typeName);
+			}
+			finally
+			{
+				// A service that did not load leaves no app domain behind
+				if (!loaded && webServiceAppDomain != null)
+				{
+					OurAppDomain.Unload(webServiceAppDomain);
+				}
+			}
+
+			if (loaded)
 			{
 				// Instantiate the web service
 				WebServiceInstance webServiceInstance = webServiceClass.Instantiate();
@@ -222,23 +245,26 @@ namespace NORRIZO.WebServer
 		/// <returns>Uris where web services are reachable</returns>
 		public Uri[] GetWebServices()
 		{
-			Uri[] webServiceUris = new Uri[webServiceInstances.Count];
-			// We must send hostname, so client don't have to use
-			// a special IP address to connect
-			string hostName = Dns.GetHostName();
-			// Iterator for the webServiceUris array.
-			int cnt = 0; 
-
-			// Iterate through web services, return location of each service
-			foreach(WebServiceInstance wsi in webServiceInstances.Values) 
+			lock (lkHashTables) 
 			{
-				webServiceUris[cnt++] = 
-					new Uri(@"http://" + hostName + @":" 
-					+ WebServerConfiguration.ServerPort + @"/" 
-					+ wsi.VirtualDirectory);
-			}
+				Uri[] webServiceUris = new Uri[webServiceInstances.Count];
+				// We must send hostname, so client don't have to use
+				// a special IP address to connect
+				string hostName = Dns.GetHostName();
+				// Iterator for the webServiceUris array.
+				int cnt = 0; 
 
-			return webServiceUris;
+				// Iterate through web services, return location of each service
+				foreach(WebServiceInstance wsi in webServiceInstances.Values) 
+				{
+					webServiceUris[cnt++] = 
+						new Uri(@"http://" + hostName + @":" 
+						+ WebServerConfiguration.ServerPort + @"/" 
+						+ wsi.VirtualDirectory);
+				}
+
+				return webServiceUris;
+			}
 		}
 
 		public Uri GetWebServiceLocation(string virtualDirectory)

@@ -83,9 +83,9 @@ namespace NORRIZO.WebServer
 			if (type.Equals(typeof(byte))) 
 			{
 				if (!capitalized)
-					return "byte";
+					return "unsignedByte";
 				else
-					return "Byte";
+					return "UnsignedByte";
 			}
 			if (type.Equals(typeof(sbyte)))
 			{

@@ -42,6 +42,17 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void HeaderWithAContentLengthThatIsNoNumberHasNoBody()
+		{
+			HttpHeader header = new HttpHeader(null);
+
+			header.Parse(Encoding.ASCII.GetBytes("POST /Dir/x HTTP/1.1\r\nContent-Length: twelve\r\n\r\n"));
+
+			Assert.False(header.NeedsParsing);
+			Assert.False(header.HasBody);
+		}
+
+		[Fact]
 		public void HeaderWithChunkedTransferEncodingHasBody()
 		{
 			HttpHeader header = new HttpHeader(null);
@@ -68,6 +79,18 @@ namespace BackEnd.Tests
 			Assert.Contains("\r\nConnection: CLOSE\r\n", composed);
 			Assert.Contains("\r\nContent-Length: 5\r\n", composed);
 			Assert.EndsWith("\r\nContent-Type: TEXT/HTML\r\n\r\n", composed);
+		}
+
+		[Fact]
+		public void LogLineKeepsItsFieldsApartWhateverTheByteCounts()
+		{
+			LogRecord record = new LogRecord();
+			record.ClientIPAddress = System.Net.IPAddress.Loopback;
+			record.BytesReceived = 123456;
+			record.BytesSend = 1234567;
+			record.RequestUri = "/Dir/service.asmx";
+
+			Assert.Contains(" 123456 1234567 /Dir/service.asmx ", record.ToString());
 		}
 
 		[Fact]

@@ -43,9 +43,32 @@ namespace BackEnd.Tests
 			return value / 2;
 		}
 
+		[WebMethod]
+		public Tally Total(int value)
+		{
+			Tally tally = new Tally();
+			tally.Value = value;
+			return tally;
+		}
+
 		public void Dispose()
 		{
 			Disposed++;
+		}
+	}
+
+	public class Tally
+	{
+		public int Value;
+
+		public int this[int index]
+		{
+			get { return Value + index; }
+		}
+
+		public string Note
+		{
+			set { }
 		}
 	}
 
@@ -108,6 +131,17 @@ namespace BackEnd.Tests
 
 			Assert.Equal(200, response.Status);
 			Assert.Equal("5", response.Text("AddResult"));
+		}
+
+		[Fact]
+		public void ClassResultIsWrittenWithoutItsIndexerOrWriteOnlyProperties()
+		{
+			string directory = Http.Host(new Calculator());
+
+			Response response = Http.Post(directory, Ns + "Total", Http.Envelope(Http.Soap11, Ns, "Total", "<value>3</value>"));
+
+			Assert.Equal(200, response.Status);
+			Assert.Equal("3", response.Text("Value"));
 		}
 
 		[Fact]
@@ -183,6 +217,13 @@ namespace BackEnd.Tests
 
 			Assert.Equal(200, wsdl.Status);
 			Assert.Contains("name=\"shade\" type=\"tns:Shade\"", wsdl.Body);
+		}
+
+		[Fact]
+		public void ByteIsDescribedAsUnsignedByteAndSbyteAsByte()
+		{
+			Assert.Equal("unsignedByte", WsdlGenerator.ClrTypeToWsdlType(typeof(byte), false));
+			Assert.Equal("byte", WsdlGenerator.ClrTypeToWsdlType(typeof(sbyte), false));
 		}
 
 		[Fact]
